@@ -1,0 +1,3 @@
+namespace dorlerex.Core.Features.Tasks;
+
+public sealed record TaskDraft(string Title, string Notes, DateTimeOffset? Due);

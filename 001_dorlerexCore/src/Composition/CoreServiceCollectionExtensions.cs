@@ -141,9 +141,9 @@ public static class CoreServiceCollectionExtensions
     /// <summary>The platform's secure secret store; the app never falls back to unprotected storage.</summary>
     private static ISecretStore CreateSecretStore()
     {
-        // Windows is checked first, then macOS; any other operating system, Linux included,
-        // reaches the throw below.
-        if (OperatingSystem.IsWindows())
+        // Windows is checked first, with Linux, whose per-user ProtectedData the DPAPI stand-in
+        // provides; then macOS; any other operating system reaches the throw below.
+        if (OperatingSystem.IsWindows() || OperatingSystem.IsLinux())
             return new WindowsSecretStore();
         if (OperatingSystem.IsMacOS())
             return new MacSecretStore();

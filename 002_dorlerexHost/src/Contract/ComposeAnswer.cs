@@ -5,4 +5,4 @@ namespace dorlerex.Host.Contract;
 /// </summary>
 /// <param name="DraftId">Draft already initialized by an earlier step.</param>
 /// <param name="Text">Text supplied by the caller.</param>
-public sealed record ComposeAnswer(string DraftId, string Text);
+public sealed record ComposeAnswer(string? DraftId, string Text);

@@ -10,7 +10,7 @@ namespace dorlerex.Host.Contract;
 /// <param name="ForwardedMessageIds">Messages being forwarded.</param>
 /// <param name="AnsweredPlacementId">The placement tied to the answered message, if any.</param>
 public sealed record ComposeDraft(
-    string? DraftId,
+    string DraftId,
     int? AccountId,
     string To,
     string Cc,

@@ -39,7 +39,7 @@ public sealed record ComposeSeed
     string SignatureKind,
     string Signature,
     string Delimiter,
-    string Notice,
+    string? Notice,
 
     ComposeStatusWords Words
 );

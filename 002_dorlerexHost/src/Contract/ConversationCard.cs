@@ -21,10 +21,10 @@ public sealed record ConversationCard(
     IReadOnlyList<RecipientRow> Recipients,
     bool Unread,
     bool Flagged,
-    RemoteState Remote,
+    RemoteState? Remote,
     IReadOnlyList<CardAttachment> Attachments,
-    InvitationLines Invitation,
+    InvitationLines? Invitation,
     String Status,
     String ExportFileName,
     bool IsDraft,
-    String DraftId);
+    String? DraftId);

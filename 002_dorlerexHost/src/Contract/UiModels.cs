@@ -7,7 +7,7 @@ namespace dorlerex.Host.Contract;
 public sealed record AccountSummary(
     int Id,
     string DisplayName,
-    string Address,
+    string? Address,
     string Provider,
     string Reach,
     string ReachText,
@@ -22,14 +22,14 @@ public sealed record AccountSummary(
 /// </summary>
 public sealed record ActionAnswer(string Text, int? UndoId);
 
-public sealed record AccountSyncSummary(string Account, bool Success, string Error);
+public sealed record AccountSyncSummary(string Account, bool Success, string? Error);
 
 public sealed record AccountSignature(string Text, bool OnReply, bool OnForward, bool ExternalOnly);
 
-public sealed record AccountSettings(string DisplayName, string Address, AccountSignature Signature, ImapServerSettings Servers);
+public sealed record AccountSettings(string DisplayName, string Address, AccountSignature Signature, ImapServerSettings? Servers);
 
 /// <summary>
 /// Unlike AccountSettings, this holds no Address and takes an ImapServerDraft instead of
 /// ImapServerSettings.
 /// </summary>
-public sealed record AccountUpdate(string DisplayName, AccountSignature Signature, ImapServerDraft Servers);
+public sealed record AccountUpdate(string DisplayName, AccountSignature Signature, ImapServerDraft? Servers);

@@ -95,7 +95,7 @@ public static class AccountMapper
         // form, never from the entity.
         return new ConnectionTestRequest(
             account?.Id,
-            account?.AuthType ?? MailAuthType.Password,
+            account?.AuthType ?? MailAuthType.Imap,
             servers.Address, servers.IncomingHost, servers.IncomingPort, servers.IncomingUseSsl, servers.Password);
     }
 
@@ -108,7 +108,7 @@ public static class AccountMapper
         // address and password are shared.
         return new ConnectionTestRequest(
             account?.Id,
-            account?.AuthType ?? MailAuthType.Password,
+            account?.AuthType ?? MailAuthType.Imap,
             servers.Address, servers.OutgoingHost, servers.OutgoingPort, servers.OutgoingUseSsl, servers.Password);
     }
 
@@ -118,10 +118,10 @@ public static class AccountMapper
 
     /// <summary>An attempted reauthorisation, as the seam answers it.</summary>
     public static ReauthAnswer ToAnswer(ReauthResult result) =>
-        new(result.Outcome == Reauth.Reauthorised,
+        new(result.Outcome == Reauth.Renewed,
             // Success stays silent: the warning the app raised clears on its own when the next
             // sync works, and there is nothing to report here.
-            ReauthText.For(result, includeSuccess: false));
+            result.Outcome == Reauth.Renewed ? "" : ReauthText.For(result));
 
     /// <summary>Whether a Google client file is usable, as the seam answers it.</summary>
     public static ClientFileAnswer ToAnswer(GoogleClientSecretCheck check) =>

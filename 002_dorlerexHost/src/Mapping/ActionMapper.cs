@@ -24,7 +24,7 @@ public static class ActionMapper
     }
 
     /// <summary>A folder the client chose, as triage reads it.</summary>
-    public static MailFolderTarget ToTarget(FolderTarget target)
+    public static MailFolderTarget ToTarget(this FolderTarget target)
     {
         ArgumentNullException.ThrowIfNull(target);
 

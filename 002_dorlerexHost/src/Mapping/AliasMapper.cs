@@ -8,6 +8,7 @@ using System.Diagnostics;
 using dorlerex.Core.Common.Commands;
 using dorlerex.Core.Features.CommandLine.Registry;
 using dorlerex.Host.Contract;
+using CommandContext = dorlerex.Core.Common.Commands.CommandContext;
 
 namespace dorlerex.Host.Mapping;
 

@@ -193,10 +193,9 @@ public static class CommandLineMapper
         foreach (string name in names)
         {
             // Matching is case-insensitive against each flag's wire name. On a miss,
-            // FirstOrDefault yields default(ShortcutScope), and a result equal to Global is taken
-            // as no match.
+            // FirstOrDefault yields default(ShortcutScope), None, which is taken as no match.
             ShortcutScope scope = ScopeFlags.FirstOrDefault(candidate => string.Equals(WireNames.Of(candidate), name, StringComparison.OrdinalIgnoreCase));
-            if (scope == ShortcutScope.Global)
+            if (scope == ShortcutScope.None)
             {
                 // The error lists every single-bit flag's wire name, so the caller sees the
                 // accepted spellings.

@@ -33,7 +33,7 @@ public static class ComposeMapper
         string bcc = draft.Bcc;
         string subject = draft.Subject;
         // Only the seed's WritesHtml flag picks the format; the draft's own Html does not.
-        ComposeFormat format = seed.WritesHtml ? ComposeFormat.Html : ComposeFormat.PlainText;
+        ComposeFormat format = seed.WritesHtml ? ComposeFormat.Html : ComposeFormat.Plain;
         // The editor text is started from both the HTML and the plain body through
         // ComposeDocument, while source keeps the plain body alone.
         string text = ComposeDocument.Start(draft.Html, draft.Body);
@@ -42,7 +42,7 @@ public static class ComposeMapper
         string? inReplyTo = draft.InReplyTo;
         IReadOnlyList<string>? references = draft.References;
         IReadOnlyList<string>? forwarded = draft.ForwardedMessageIds;
-        string? answered = draft.AnsweredMessageId;
+        int? answered = draft.AnsweredMessageId;
         string signatureKind = WireNames.Of(seed.SignatureKind);
         string signature = seed.Signature;
         // The signature value is always the fixed "-- " separator text, whatever signature the
@@ -58,9 +58,9 @@ public static class ComposeMapper
             ComposeCaptions.QuoteFolded,
             "Wird gesichert...",
             "Wird gesendet...",
-            ComposeWriteWords.For(ComposeWrite.KeptAsIs),
-            ComposeWriteWords.For(ComposeWrite.ClearIsHtml),
-            ComposeWriteWords.For(ComposeWrite.NormalizedToHtml),
+            ComposeWriteWords.For(ComposeWrite.Saving),
+            ComposeWriteWords.For(ComposeWrite.Sending),
+            ComposeWriteWords.For(ComposeWrite.Discarding),
             "Entwurf sichern?",
             "Der Entwurf ist noch nicht gesendet. Soll er im Ordner Entwürfe gesichert oder verworfen werden?",
             "Seit dem letzten Sichern wurde der Entwurf geändert. Verwerfen stellt den zuletzt gesicherten Entwurf wieder her.",

@@ -25,7 +25,7 @@ public static class DraftsMapper
         // text and icon key.
         IEnumerable<LocalDraftAttachment> attachments = card.Files.Select(file => new LocalDraftAttachment(new ComposeAttachment(file.File.Path, file.File.Name, file.File.MediaType), file.SizeText, file.IconKey));
         string? time = card.Time;
-        bool status = card.Status;
+        string status = card.Status;
         // The delete prompt is fixed German text and, unlike the compose editor's prompt, does not
         // name the Drafts folder.
         const string deleteTitle = "Entwurf löschen?";

@@ -17,7 +17,7 @@ using Service = dorlerex.Core.Features.Mail.Services;
 public static class FolderMapper
 {
 	/// One real folder of the catalog.
-	public static FolderSummary.Folder ToSummary(MailFolderInfo folder)
+	public static FolderSummary.Folder ToSummary(this MailFolderInfo folder)
 	{
 		// The source comes from the folder's own scope, so a folder whose scope is an account or
 		// unified scope lists from that rather than from its folder id.
@@ -37,7 +37,7 @@ public static class FolderMapper
 	}
 
 	/// One unified mailbox.
-	public static FolderSummary.Unified ToSummary(UnifiedFolderEntry unified)
+	public static FolderSummary.Unified ToSummary(this UnifiedFolderEntry unified)
 	{
 		ArgumentNullException.ThrowIfNull(unified);
 
@@ -48,7 +48,7 @@ public static class FolderMapper
 	}
 
 	/// The outbox.
-	public static FolderSummary.Outbox ToSummary(OutboxFolderEntry outbox, int? accountId)
+	public static FolderSummary.Outbox ToSummary(this OutboxFolderEntry outbox, int? accountId)
 	{
 		ArgumentNullException.ThrowIfNull(outbox);
 		// The account is not taken from the outbox entry; the caller supplies it, and it may be

@@ -15,7 +15,7 @@ using Service = dorlerex.Core.Features.Mail.Services;
 public static class FolderWriteMapper
 {
 	/// What Core did, as the wire tells it.
-	public static FolderWriteAnswer ToAnswer(FolderWriteOutcome outcome)
+	public static FolderWriteAnswer ToAnswer(this FolderWriteOutcome outcome)
 	{
 		ArgumentNullException.ThrowIfNull(outcome);
 
@@ -30,7 +30,7 @@ public static class FolderWriteMapper
 	}
 
 	/// What a removal needs, as the asker asks it.
-	public static FolderDeleteQuestion ToQuestion(FolderRemovalAsk ask)
+	public static FolderDeleteQuestion ToQuestion(this FolderRemovalAsk ask)
 	{
 		ArgumentNullException.ThrowIfNull(ask);
 

@@ -55,7 +55,7 @@ public static class ListMapper
 		// line all three stay null.
 		var search = searchLine is null
 			? null
-			: MailSearchWords.ServerRow(MailServerSearchState.Idle, 0);
+			: MailSearchWords.ServerRow(MailServerSearchState.Offered, 0);
 		var searching = searchLine is null ? null : "Auf dem Server wird gesucht...";
 
 		return new ListOpenAnswer.Opened(openState, title, new BuildingList<ListFilter>(filters), indicator, searchLine, search, searching);

@@ -57,9 +57,10 @@ public static class MailPageMapper
 		held is null ? null : new MailHeldRow(held.PlacementId, held.ThreadId);
 
 	/// The mailbox a command names.
-	public static MailFilter ToFilter(string name)
+	public static MailFilter ToFilter(string? name)
 	{
-		// The name is left to WireNames.Read, which is told that it is reading a filter.
-		return WireNames.Read<MailFilter>(name, "filter");
+		// No name is no filter, All; any other name is left to WireNames.Read, which is told that
+		// it is reading a filter.
+		return name is null ? MailFilter.All : WireNames.Read<MailFilter>(name, "filter");
 	}
 }

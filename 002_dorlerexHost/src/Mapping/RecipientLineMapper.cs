@@ -21,7 +21,7 @@ public static class RecipientLineMapper
     /// into one — and returns the line it leaves. <c>line</c> is the line being edited; the two that work on typed text do
     /// not send it.
     /// </summary>
-    public static RecipientLineAnswer Apply(string op, RecipientLineState? line, string text, int? number)
+    public static RecipientLineAnswer Apply(string op, RecipientLineState? line, string? text, int? number)
     {
         // Reading and seeding are the two gestures that take typed text and have nothing to edit, so they are decided
         // before the line is asked for.
@@ -29,11 +29,11 @@ public static class RecipientLineMapper
         {
             case "read":
                 // A missing number reads as 0 before it reaches RecipientLine.Read.
-                return Answer(RecipientLine.Read(text, number ?? 0));
+                return Answer(RecipientLine.Read(text ?? string.Empty, number ?? 0));
             case "seed":
                 // Seeding reads with int.MaxValue as the number and then commits the result at
                 // once, where read returns the parsed line uncommitted.
-                return Answer(RecipientLine.Read(text, int.MaxValue).Committed());
+                return Answer(RecipientLine.Read(text ?? string.Empty, int.MaxValue).Committed());
         }
 
         // The edit position is clamped into the address range before the core line is built: with

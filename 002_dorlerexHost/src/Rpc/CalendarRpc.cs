@@ -47,7 +47,7 @@ public sealed class CalendarRpc
             var detail = await m_details.DetailAsync(eventId, cancellationToken);
             var target = await m_details.MailTargetAsync(eventId, cancellationToken);
             return detail is null || target is null
-                ? CalendarMapper.EventGone() : CalendarMapper.ToDetail(detail, target);
+                ? (CalendarEventAnswer)CalendarMapper.EventGone() : CalendarMapper.ToDetail(detail, target);
         });
     [JsonRpcMethod("calendar/notes")]
     public Task<MessageHtml> NotesAsync(int eventId, CancellationToken cancellationToken)

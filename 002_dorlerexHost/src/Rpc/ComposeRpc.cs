@@ -15,6 +15,7 @@ using dorlerex.Core.Features.Mail;
 using dorlerex.Core.Features.Mail.Services;
 using dorlerex.Host.Contract;
 using dorlerex.Host.Mapping;
+using ComposeSeed = dorlerex.Host.Contract.ComposeSeed;
 
 using Microsoft.Extensions.Logging;
 

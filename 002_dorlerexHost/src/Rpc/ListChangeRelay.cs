@@ -5,6 +5,7 @@
  */
 using dorlerex.Core.Features.Mail.Services;
 using dorlerex.Host.Contract;
+using dorlerex.Host.Mapping;
 using Microsoft.Extensions.Logging;
 using StreamJsonRpc;
 

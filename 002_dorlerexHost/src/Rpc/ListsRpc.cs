@@ -154,7 +154,7 @@ public sealed class ListsRpc
             List<MailFolderInfo> folders = await m_folders.GetFoldersAsync(cancellationToken);
             var source = new FolderListSource(m_query,
                 ListMapper.ToScope(new ListSource.Folder(request.FolderId), folders),
-                MailPageMapper.ToFilter(request.Filter), copies: DraftCopies.None);
+                MailPageMapper.ToFilter(request.Filter), leftOut: DraftCopies.None);
 
             // The held row is parsed once. The loader gets a lambda that returns that same row
             // each time it is called.
@@ -167,7 +167,7 @@ public sealed class ListsRpc
             MailPage page = request.Already == 0
                 ? await m_pages.FirstAsync(source, request.Conversations, () => held, writes, cancellationToken)
                 : await m_pages.NextAsync(
-                    source, request.Conversations, request.Already, () => held, writes, held: 0, cancellationToken);
+                    source, request.Conversations, request.Already, () => held, writes, fetchedFromServer: 0, cancellationToken);
 
             return MailPageMapper.ToAnswer(page);
         });
@@ -205,7 +205,7 @@ public sealed class ListsRpc
                 (MailListSession session, MailListState state) = await m_lists.OpenSearchAsync(
                     run, folded, cancellationToken);
                 // The opened answer carries the plan's own line as its query.
-                return ListMapper.ToOpened(session, state, query: run.Line);
+                return ListMapper.ToOpened(session, state, searchLine: run.Line);
 
             default:
                 // Any plan other than Refused or Run opens nothing and returns NoSearch.

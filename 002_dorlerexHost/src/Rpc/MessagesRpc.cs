@@ -4,6 +4,7 @@ using dorlerex.Core.Features.Mail.Rendering;
 using dorlerex.Core.Features.Mail.Services;
 using dorlerex.Host.Contract;
 using dorlerex.Host.Mapping;
+using RemoteState = dorlerex.Host.Contract.RemoteState;
 using Microsoft.Extensions.Logging;
 using StreamJsonRpc;
 
@@ -130,6 +131,6 @@ public sealed class MessagesRpc(
 		RpcAnswers.AnswerAsync(
 			m_logger,
 			"reading/darkRewrite",
-			() => Task.FromResult(m_settings.GetBool("ui.mail.darkRewrite", defaultValue: true))
+			() => Task.FromResult(m_settings.GetBool("ui.mail.darkRewrite", fallback: true))
 		);
 }

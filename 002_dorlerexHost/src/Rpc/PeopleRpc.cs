@@ -39,6 +39,6 @@ public sealed class PeopleRpc(AddressBookSource book, ILogger<PeopleRpc> logger)
 
 	/// <summary>One commit of the recipient lines.</summary>
 	[JsonRpcMethod("people/line")]
-	public Task<RecipientLineAnswer> LineAsync(string op, RecipientLineState line, string text, int? number) =>
+	public Task<RecipientLineAnswer> LineAsync(string op, RecipientLineState? line, string? text, int? number) =>
 		RpcAnswers.AnswerAsync(m_logger, "people/line", () => Task.FromResult(RecipientLineMapper.Apply(op, line, text, number)));
 }

@@ -62,7 +62,7 @@ public sealed class RoutesRpc(RouteTargets targets, AccountScope scope, ILogger<
 			? new ListSource.Account(accountId, inbox)
 			: new ListSource.Unified(inbox);
 
-		return new RouteAnswer.List(source);
+		return new RouteAnswer.List(source, null, null);
 	}
 
 	/// <summary>An inbox message opens in the unified inbox when no account is scoped; otherwise in its account's own folder, switching the scope to that account first.</summary>

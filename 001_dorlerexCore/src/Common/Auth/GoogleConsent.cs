@@ -6,7 +6,6 @@
  * each service's URL shape. ReauthResult's factories keep the optional fields consistent: only
  * WrongAccount carries SignedInAs, and only Failed carries Error.
  */
-using dorlerex.Shared.Accounts;
 
 using System.Diagnostics.CodeAnalysis;
 using Google.Apis.Auth.OAuth2.Responses;

@@ -17,6 +17,7 @@ namespace dorlerex.Core.Common.Auth;
 /// only by this account on this machine.
 /// </summary>
 [SupportedOSPlatform("windows")]
+[SupportedOSPlatform("linux")]
 public sealed class WindowsSecretStore : ISecretStore
 {
 	// Entropy is not a secret, just a namespace: it stops another application of the same

@@ -5,7 +5,7 @@ namespace dorlerex.Core.Common.Calendar;
 
 public enum AnswerOutcome
 {
-	ThroughCalendar,
+	AppliedToReaders,
 	ByMail,
 	NotListed,
 	NoOrganiser,

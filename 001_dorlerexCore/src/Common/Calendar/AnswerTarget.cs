@@ -105,13 +105,13 @@ public static class AnswerTargetRule
         if (master is null)
             return ForEvent(pressed);
 
-        // Scope matters only for recurring copies: Solo and Occurrence both answer the pressed
+        // Scope matters only for recurring copies: Occurrence and Following both answer the pressed
         // occurrence alone, Series fans out over the copies, and a missing scope throws instead of
         // guessing.
         return scope switch
         {
             null => throw new ArgumentException("A press on an occurrence of a series needs a scope.", nameof(scope)),
-            AnswerScope.Solo or AnswerScope.Occurrence => ForEvent(pressed),
+            AnswerScope.Occurrence or AnswerScope.Following => ForEvent(pressed),
             AnswerScope.Series => Series(pressed, master, copies),
             _ => throw new ArgumentOutOfRangeException(nameof(scope), scope, "Not a scope an answer can have.")
         };

@@ -18,11 +18,11 @@ public interface IGoogleInvitationCalendar
 		CancellationToken cancellationToken = default);
 
 	/// <summary>The event of this occurrence that one of the account's calendars holds, if any is findable.</summary>
-	Task<AnswerTarget> FindAsync(
+	Task<AnswerTarget?> FindAsync(
 		string accountEmail,
 		AccountCalendar calendar,
 		MeetingKey key,
-		DeliveryStages stages,
+		DeliveryStages? stages,
 		CancellationToken cancellationToken = default);
 
 	/// <summary>

@@ -41,7 +41,7 @@ public static class MessageInvitation
 
         // Not every sender stamps a method into the calendar; the part's content type names it then.
         return new ReceivedInvitation(
-            meeting.Method is not InvitationMethod.None
+            meeting.Method is not InvitationMethod.Unknown
                 ? meeting
                 : meeting with { Method = MethodOf(part.ContentType) },
             ReplyHeaders.Of(carrier));

@@ -3,8 +3,6 @@
  * left into a state for a single context. Because the query walks the definitions rather than the
  * set, the output always follows the definitions' own order.
  */
-using dorlerex.Core.Common.Message;
-
 namespace dorlerex.Core.Common.Commands;
 
 /// <summary>The states of the <see cref="CommandDefinitions.All">commands</see> that can

@@ -67,6 +67,10 @@ public static partial class MemoryReport
     GC.WaitForPendingFinalizers();
     GC.Collect(GC.MaxGeneration, GCCollectionMode.Forced, blocking: true, compacting: true);
   }
+
+  /// <summary>The line that opens a cleanup, naming the moment it follows.</summary>
+  [LoggerMessage(Level = LogLevel.Information, Message = "Reclaiming memory after {Moment}")]
+  private static partial void Log(ILogger logger, string moment);
 }
 
 /// <summary>

@@ -97,7 +97,7 @@ public sealed class MailConnectionFactory : IImapConnector
     public static void DeclineServerPreview(ImapClient client)
     {
         ArgumentNullException.ThrowIfNull(client);
-        client.Capabilities.Disable(ImapCapability.Preview);
+        client.Capabilities &= ~ImapCapabilities.Preview;
     }
 
     public MailLogin IncomingFor(MailAccountEntity account)
@@ -119,7 +119,7 @@ public sealed class MailConnectionFactory : IImapConnector
     private string? StoredPassword(MailAccountEntity account)
     {
         // A null result is rejected only later, in AuthenticateAsync.
-        return account.AuthType == MailAuthType.OAuth2
+        return account.AuthType == MailAuthType.Google
             ? null
             : m_secrets.Get(AccountSecrets.PasswordKey(account.Id));
     }
@@ -131,7 +131,7 @@ public sealed class MailConnectionFactory : IImapConnector
     /// </summary>
     private async Task AuthenticateAsync(IMailService client, MailLogin login, CancellationToken cancellationToken)
     {
-        if (login.Auth == MailAuthType.OAuth2)
+        if (login.Auth == MailAuthType.Google)
         {
             var token = await m_auth.GetAccessTokenAsync(login.Email, cancellationToken);
             await client.AuthenticateAsync(new SaslMechanismOAuth2(login.Email, token), cancellationToken);

@@ -11,5 +11,5 @@ namespace dorlerex.Core.Common.Writes;
 /// </summary>
 public sealed record FolderDeleteWrite : IPendingWritePayload
 {
-	public PendingWriteKind Kind => PendingWriteKind.DeleteFolder;
+	public PendingWriteKind Kind => PendingWriteKind.FolderDelete;
 }

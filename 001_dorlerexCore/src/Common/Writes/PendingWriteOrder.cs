@@ -119,7 +119,7 @@ public static class PendingWriteOrder
         // A running row counts whatever its kind or hold-backs. Any other row counts only if every
         // hold-back counts, checked recursively. All is true for an empty sequence, so a due,
         // carried row with nothing ahead of it counts.
-        bool isNow = row.State == PendingWriteState.Running
+        bool isNow = row.State == PendingWriteState.Sending
             || (carried(row.Payload.Kind)
                 && IsDue(row, now)
                 && holdBacks.HoldingBack(row).All(ahead => IsBeingSent(ahead, holdBacks, carried, now, decided)));
@@ -148,7 +148,7 @@ public static class PendingWriteOrder
     }
 
     private static bool WaitsForTheWorker(PendingWriteRow row)
-        => row.State is PendingWriteState.Waiting or PendingWriteState.Retrying;
+        => row.State is PendingWriteState.Waiting or PendingWriteState.Held;
 
     /// <summary>Whether <paramref name="row"/>'s chain of prerequisites reaches <paramref name="prerequisiteId"/>.</summary>
     private static bool WaitsFor(PendingWriteRow row, long prerequisiteId, IReadOnlyDictionary<long, PendingWriteRow> byId)

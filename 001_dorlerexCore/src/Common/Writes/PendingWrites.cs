@@ -566,10 +566,10 @@ public sealed class PendingWrites
 		}, cancellationToken);
 
 		// Example: one Held row and one Sending row give BeingSent with nothing removed; one Held
-		// row alone gives TakenBack; no rows at all give None.
+		// row alone gives TakenBack; no rows at all give NoSend.
 		var outcome = beingSent
 			? SendTakeBackOutcome.BeingSent
-			: change.Removed.Count > 0 ? SendTakeBackOutcome.TakenBack : SendTakeBackOutcome.None;
+			: change.Removed.Count > 0 ? SendTakeBackOutcome.TakenBack : SendTakeBackOutcome.NoSend;
 
 		m_logger.LogInformation(
 			"Send of draft {DraftId}: {Outcome} (pool thread {OnPool})",

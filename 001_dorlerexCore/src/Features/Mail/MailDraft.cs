@@ -17,7 +17,7 @@ public sealed record MailDraft
     public string Bcc { get; init; } = string.Empty;
     public string Subject { get; init; } = string.Empty;
     public string Body { get; init; } = string.Empty;
-    public string Html { get; init; } = string.Empty;
+    public string? Html { get; init; } = string.Empty;
     public IReadOnlyList<PickedFile> Attachments { get; init; } = [];
 
     // Threading: the Message-ID of the message this one answers, the References chain, and the Message-IDs of

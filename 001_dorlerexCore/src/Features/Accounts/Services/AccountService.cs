@@ -14,7 +14,6 @@ using dorlerex.Core.Common.Async;
 using dorlerex.Core.Common.Auth;
 using dorlerex.Shared.Data;
 using dorlerex.Shared.Data.Entities;
-using dorlerex.Shared.Settings;
 
 namespace dorlerex.Core.Features.Accounts.Services;
 

@@ -138,7 +138,7 @@ public sealed class MailConnectionTester
     private MailLogin? LoginFor(ConnectionTestRequest request)
     {
         // Sign-in accounts use no password.
-        if (request.Auth == MailAuthType.OAuth2)
+        if (request.Auth == MailAuthType.Google)
         {
             // The password stays null and no saved secret is read, so a sign-in test never stops
             // at the missing-password check.

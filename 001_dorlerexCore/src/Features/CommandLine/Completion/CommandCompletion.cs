@@ -42,7 +42,7 @@ public sealed record CommandCompletion(
             match.Entry.IsApplicable(context),
             match.Entry.Reason)
         {
-            Kind = match.Macro is null ? CompletionKind.Command : CompletionKind.Macro,
+            Kind = match.Macro is null ? CompletionKind.Verb : CompletionKind.Macro,
             CommandId = match.Macro is null ? match.Entry.Descriptor.CommandId : null,
         };
 

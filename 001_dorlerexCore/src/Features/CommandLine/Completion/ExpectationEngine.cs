@@ -46,7 +46,7 @@ public static class ExpectationEngine
         // The parameter the reading sits at: the first it has not taken. One with no declared values asks for the
         // parameter itself; one with values asks for its value by position.
         if (reading.Next is { } next && !reading.Has(next))
-            return next.Value is FieldValueKind.None
+            return next.Value is CommandValueKind.Text
                 ? new(ExpectationKind.Parameter, command, Prompt: next.Prompt)
                 : new(ExpectationKind.Value, command, next, next.Prompt, ByPosition: true);
 

@@ -131,12 +131,12 @@ public sealed class MailCommandDefinitions : ICommandDefinitionProvider
             "mail.discard",
             "Mail schließen",
             "Mail",
-            context => context.Compose is not ComposeState.Closed);
+            context => context.Compose is not ComposeState.None);
         yield return new CommandDefinition(
             "mail.setSender",
             "Absender wählen",
             "Mail",
-            context => context.Compose is not ComposeState.Closed);
+            context => context.Compose is not ComposeState.None);
         // Continuing a draft depends only on CardIsDraft, not on the compose state.
         yield return new CommandDefinition(
             "mail.editDraft",
@@ -175,7 +175,7 @@ public sealed class MailCommandDefinitions : ICommandDefinitionProvider
         context.Target switch
         {
             ActionTargetKind.Message => "Nachricht löschen",
-            ActionTargetKind.DraftCard or ActionTargetKind.Composing => "Entwurf löschen",
+            ActionTargetKind.DraftMessage or ActionTargetKind.Composing => "Entwurf löschen",
             _ => "Löschen"
         };
 }

@@ -8,7 +8,7 @@ namespace dorlerex.Core.Features.CommandLine.Editing;
 /// in it, and what of it there is to show.
 /// </summary>
 public sealed record CommandBarState(
-    CommandLine Line,
+    Document.CommandLine Line,
     int Caret,
     IReadOnlyList<CommandCompletion> Candidates,
     string Placeholder,

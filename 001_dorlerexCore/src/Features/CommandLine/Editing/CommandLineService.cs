@@ -655,8 +655,8 @@ public sealed class CommandLineService
 	/// </summary>
 	private static bool Looking(Expectation expectation)
 	{
-		// True only for a Value expectation whose parameter has a value source other than None.
-		return expectation is { Kind: ExpectationKind.Value, Parameter.Value: not ValueSource.None };
+		// True only for a Value expectation whose parameter has a value kind other than Text.
+		return expectation is { Kind: ExpectationKind.Value, Parameter.Value: not CommandValueKind.Text };
 	}
 
 	/// <summary>

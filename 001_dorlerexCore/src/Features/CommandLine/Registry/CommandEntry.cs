@@ -93,8 +93,8 @@ public sealed record CommandEntry(
     /// <br/>
     /// Alias ist nur Eingabe-Kurzweise, in der Zeile steht immer der wahre Name.
     /// </summary>
-    public IReadOnlyList<CommandSegment> Chips(bool withNoun = true)
-        => !withNoun
+    public IReadOnlyList<CommandSegment> Chips(bool atArticle = true)
+        => !atArticle
         ? [CommandSegment.Verb(Verb, Descriptor.CommandId)]
         : [CommandSegment.Object(Object.Noun), CommandSegment.Verb(Verb, Descriptor.CommandId)];
 

@@ -81,8 +81,8 @@ public sealed record CommandLineReading(ParameterDescriptor? Open,
 					open = descriptor.Parameter(segment.Display);
 					stray = open is null;
 					break;
-				case CommandSegmentKind.Argument:
-				case CommandSegmentKind.Flag:
+				case CommandSegmentKind.Value:
+				case CommandSegmentKind.Text:
 					Add(segment.Argument);
 					break;
 			}

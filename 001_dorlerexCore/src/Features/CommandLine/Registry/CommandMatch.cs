@@ -1,4 +1,5 @@
 using System.Diagnostics.Contracts;
+using dorlerex.Core.Common.Commands;
 using dorlerex.Core.Features.CommandLine.Document;
 
 namespace dorlerex.Core.Features.CommandLine.Registry;

@@ -1,3 +1,7 @@
+/*
+ * Checks and records permission to load remote content, per message or per sender, and raises
+ * Changed so views can check again.
+ */
 using MimeKit;
 
 namespace dorlerex.Core.Features.Mail.Rendering;
@@ -12,7 +16,7 @@ public interface IRemoteContentPolicy
 {
     /// <summary>Raised when an answer may change what the open message shows: the remote
     /// content setting changed, or the stored answers have been read.</summary>
-    event EventHandler Changed;
+    event EventHandler? Changed;
 
     /// <summary>True when remote content from this message is answered, through any route:
     /// remote content allowed in general (the setting), a standing answer for the message's

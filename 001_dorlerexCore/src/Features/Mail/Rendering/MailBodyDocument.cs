@@ -4,6 +4,7 @@
  * and TextDocument converts each part. A fixed placeholder stands in whenever nothing would be
  * left.
  */
+using dorlerex.Core.Common.Html;
 using dorlerex.Core.Common.Mail;
 using dorlerex.Core.Features.Mail.Services;
 using MimeKit;

@@ -1,7 +1,7 @@
 /*
  * Lists, as HiddenSelector values that reach QuotedHistory through MailQuoteMarks, the elements
  * mail bodies use for quoted history. Plain strings convert implicitly. Entries with
- * HiddenScope.AfterYourElement cover reply markers that have no element of their own wrapped
+ * HiddenScope.FromHereOn cover reply markers that have no element of their own wrapped
  * around the quote.
  */
 using dorlerex.HtmlDocuments;
@@ -35,10 +35,10 @@ public static class MailQuoteSelectors
         // The reply header some clients write without an element of its
         // own around the quote; the writer's paragraphs above the marker
         // stay visible.
-        new("#divRplyFwdMsg", HiddenScope.AfterYourElement),
+        new("#divRplyFwdMsg", HiddenScope.FromHereOn),
 
         // Both spellings of the separator style.
-        new("div[style*='border-top:solid #E1E1E1']", HiddenScope.AfterYourElement),
-        new("div[style*='border-top: solid #E1E1E1']", HiddenScope.AfterYourElement),
+        new("div[style*='border-top:solid #E1E1E1']", HiddenScope.FromHereOn),
+        new("div[style*='border-top: solid #E1E1E1']", HiddenScope.FromHereOn),
     ];
 }

@@ -2,6 +2,8 @@
  * Builds FTS5 match strings from typed words: each word is quoted and joined with AND, the last as
  * a prefix. Helpers aim a query at one column or join several queries.
  */
+using dorlerex.Shared.Data.Search;
+
 namespace dorlerex.Core.Features.Mail.Search;
 
 /* Turns plain words into the query text SQLite's FTS5 understands.
@@ -59,10 +61,10 @@ public static class FtsQuery {
 
     public static string Column(MailSearchField field)
         => field switch {
-            MailSearchField.Subject => nameof(MailIndexRow.Subject),
-            MailSearchField.From => nameof(MailIndexRow.Sender),
-            MailSearchField.To => nameof(MailIndexRow.Recipients),
-            MailSearchField.Body => nameof(MailIndexRow.Body),
+            MailSearchField.Subject => MailSearchSchema.SubjectColumn,
+            MailSearchField.From => MailSearchSchema.SenderColumn,
+            MailSearchField.To => MailSearchSchema.RecipientsColumn,
+            MailSearchField.Body => MailSearchSchema.BodyColumn,
             _ => throw new ArgumentOutOfRangeException(nameof(field), field, null),
         };
 

@@ -44,7 +44,7 @@ public sealed class ImapSearchProvider : IServerSearch
   /// Stands in when nothing is known of a server. It holds no capabilities at all, so TargetsOf
   /// takes the plain path.
   /// </summary>
-  static readonly ImapCapabilities NoCapabilities = new([], null);
+  static readonly ImapCapabilities NoCapabilities = ImapCapabilities.None;
   readonly ImapSyncService m_sync;
   readonly ImapSessionProvider m_sessions;
   readonly IDbContextFactory<MailDbContext> m_dbFactory;
@@ -202,15 +202,10 @@ public sealed class ImapSearchProvider : IServerSearch
   {
     try
     {
-      // The callback only reads what the client of the session already holds, and passes the names
-      // along with the set.
+      // The callback only reads what the client of the session already holds.
       return await m_sessions.UseAsync(
         account,
-        (client, _) =>
-        {
-          var capabilities = client.Capabilities;
-          return Task.FromResult(new ImapCapabilities(capabilities, capabilities.Names));
-        },
+        (client, _) => Task.FromResult(client.Capabilities),
         cancellationToken);
     }
     catch (OperationCanceledException)
@@ -235,7 +230,7 @@ public sealed class ImapSearchProvider : IServerSearch
     SearchQuery? plain)
   {
     // Gmail's own grammar only where the server says it speaks it, and only against All Mail.
-    if (capabilities.Contains(ImapCapability.GMailExt1) && raw is not null)
+    if (capabilities.HasFlag(ImapCapabilities.GMailExt1) && raw is not null)
     {
       // All Mail is taken as the first folder marked as the archive.
       var allMail = accountFolders.FirstOrDefault(f => f.IsArchive);

@@ -46,6 +46,9 @@ public abstract record MailSearchFolder
     /// <param name="Folders">The folders carrying the name</param>
     public sealed record Named(string Name, IReadOnlyList<MailFolderInfo> Folders) : MailSearchFolder
     {
+        /// <inheritdoc />
+        public override string Name { get; } = Name;
+
         /// <summary>
         /// Equal when the name and the ids of the folders match
         /// </summary>

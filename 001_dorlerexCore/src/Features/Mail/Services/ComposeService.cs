@@ -2,8 +2,6 @@
  * Records that pass compose data between a window and the mail service: a seed to open a window, a
  * request to save or send, and an outcome to show after Send.
  */
-using dorlerex.Core.Features.Mail.Models;
-using dorlerex.Core.Features.Mail.ViewModels;
 
 namespace dorlerex.Core.Features.Mail.Services;
 

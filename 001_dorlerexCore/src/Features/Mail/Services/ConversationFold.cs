@@ -57,7 +57,7 @@ public static class ConversationFold
             {
                 // The first member seeds readPart with only its Read bit. Each later member is
                 // ANDed in, so one unread member clears it.
-                readPart = part & MailMessageFlags.Read;
+                readPart = part & MailMessageFlags.Seen;
                 first = false;
             }
             else
@@ -69,7 +69,7 @@ public static class ConversationFold
         // `first` still being true means no members were given. For example, Read|Flagged and
         // Flagged give Read|Flagged ORed together, the Read bit is dropped, and the result is
         // Flagged.
-        return first ? MailMessageFlags.None : (accumulated & ~MailMessageFlags.Read) | readPart;
+        return first ? MailMessageFlags.None : (accumulated & ~MailMessageFlags.Seen) | readPart;
     }
 
     /// <summary>

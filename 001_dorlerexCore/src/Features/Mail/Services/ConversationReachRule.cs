@@ -2,7 +2,6 @@
  * Works out how much mail a conversation reaches from the folder it is opened from, then uses that
  * reach to decide message by message what is shown.
  */
-using dorlerex.Core.Features.Mail.Models;
 namespace dorlerex.Core.Features.Mail.Services;
 /// <summary>Which mail a conversation claims once it is loaded.</summary>
 public static class ConversationReachRule

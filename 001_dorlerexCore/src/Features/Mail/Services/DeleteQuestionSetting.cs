@@ -21,7 +21,7 @@ public static class DeleteQuestionSetting
 	{
 		ArgumentNullException.ThrowIfNull(settings);
 		// IsAsked and Set must use the same key string, or a kept choice would never be read back.
-		return settings.GetBool("mail.delete.confirm", defaultValue: true);
+		return settings.GetBool("mail.delete.confirm", fallback: true);
 	}
 
 	/// <summary>Keeps whether the two-phase delete asks before the removal for good.</summary>

@@ -36,17 +36,20 @@ public static class DraftFromMessage
 
         var html = source.HtmlBody;
 
-        // Empty or missing HTML leaves the draft with no HTML body at all (null), rather than an
-        // empty one.
-        draft.Html = html != null && html.Length > 0 ? InlineImages.Inline(html, source) : null;
-        draft.Attachments = FilesIn(source);
+        draft = draft with
+        {
+            // Empty or missing HTML leaves the draft with no HTML body at all (null), rather than an
+            // empty one.
+            Html = html != null && html.Length > 0 ? InlineImages.Inline(html, source) : null,
+            Attachments = FilesIn(source),
 
-        // A reply saved as a draft keeps the headers that tie it to its thread.
-        draft.InReplyTo = source.InReplyTo;
-        // The references are copied into a new collection, so the draft does not share the
-        // message's list.
-        draft.References = [.. source.References];
-        draft.ForwardedMessageIds = ForwardedIds(source);
+            // A reply saved as a draft keeps the headers that tie it to its thread.
+            InReplyTo = source.InReplyTo,
+            // The references are copied into a new collection, so the draft does not share the
+            // message's list.
+            References = [.. source.References],
+            ForwardedMessageIds = ForwardedIds(source),
+        };
 
         return draft;
     }

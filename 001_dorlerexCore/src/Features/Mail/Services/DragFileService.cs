@@ -8,6 +8,7 @@
  */
 using System.Diagnostics;
 using dorlerex.Core.Common.Files;
+using dorlerex.Core.Features.Export.Services;
 using Microsoft.Extensions.Logging;
 
 namespace dorlerex.Core.Features.Mail.Services;

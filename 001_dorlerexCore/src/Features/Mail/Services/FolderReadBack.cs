@@ -11,6 +11,7 @@ using System.Net.Sockets;
 using dorlerex.Core.Common.Async;
 
 using MailKit.Net.Imap;
+using Microsoft.Extensions.Logging;
 
 namespace dorlerex.Core.Features.Mail.Services;
 

@@ -17,6 +17,7 @@ using dorlerex.Shared.Data.Entities;
 using MailKit;
 using MailKit.Net.Imap;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging;
 
 namespace dorlerex.Core.Features.Mail.Services;
 
@@ -142,7 +143,7 @@ public sealed class FolderWriteCarrier
             await m_folderWrites.DeleteAsync(row.AccountId, folder.ServerId, cancellationToken);
 
             await using var db = await m_dbFactory.CreateDbContextAsync(cancellationToken);
-            await MailFolderRows.RemoveAsync(db, new RowKey<int>(folderId), cancellationToken);
+            await MailFolderRows.RemoveAsync(db, [folderId], cancellationToken);
         }
 
         // The whole account's folders are listed again, whether or not the folder was still stored.

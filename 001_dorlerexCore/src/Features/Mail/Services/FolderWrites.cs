@@ -3,9 +3,7 @@
  * its siblings, and which account and parent a new folder goes into. It also supplies the German
  * sentences for those refusals and for folder write outcomes. MayChange and MayBeCalled each
  * return a FolderWriteRefusal, and Says turns it into text. Says must get the same separator used
- * for the naming check so that the Separator sentence can quote that character. FoldFolders
- * bundles a conversation reach with expression predicates over folder-message entities and with
- * voices and labels keyed by int.
+ * for the naming check so that the Separator sentence can quote that character.
  */
 using dorlerex.Core.Common.Mail;
 using dorlerex.Shared.Data.Entities;
@@ -67,10 +65,9 @@ public static class FolderWriteRule
 	{
 		// The stored folders are checked for null even when a named folder makes them unnecessary.
 		ArgumentNullException.ThrowIfNull(stored);
-		// A named root folder gives only its account and no parent, so the new folder sits at that
-		// account's top level.
+		// A named folder gives its account and is the parent the new folder sits below.
 		if (named is not null)
-			return (named.AccountId, named.Role is MailFolderRole.Root ? null : named);
+			return (named.AccountId, named);
 
 		// Take(2) stops enumerating once a second distinct account appears, which is enough to
 		// tell exactly one account from several.
@@ -159,15 +156,3 @@ public static class FolderWriteWords
 	/// <summary>The question a removal of a folder is asked with.</summary>
 	public static string RemoveTitle(string name) => $"Ordner \"{name}\" löschen?";
 }
-
-/// <summary>
-/// A conversation reach together with the folder placement predicates, voices and labels that
-/// go with it.
-/// </summary>
-public sealed record FoldFolders(
-	ConversationReach Reach,
-	System.Linq.Expressions.Expression<Func<MailFolderMessageEntity, bool>> Counts,
-	System.Linq.Expressions.Expression<Func<MailFolderMessageEntity, bool>> Undrafted,
-	System.Linq.Expressions.Expression<Func<MailFolderMessageEntity, bool>> Outgoing,
-	IReadOnlyDictionary<int, PlacementVoice> Voices,
-	IReadOnlyDictionary<int, string> Labels);

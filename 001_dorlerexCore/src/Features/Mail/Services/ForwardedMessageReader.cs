@@ -49,12 +49,12 @@ public static class ForwardedMessageReader
             // picks after it are neither read nor listed as skipped.
             if (filled > 25L * 1024 * 1024)
             {
-                return new ForwardCarry(carried, skipped, Overflowed: true);
+                return new ForwardCarry(carried, skipped, TooLarge: true);
             }
 
             carried.Add(new ForwardedMessage(pick.Subject, buffer.ToArray()));
         }
 
-        return new ForwardCarry(carried, skipped, Overflowed: false);
+        return new ForwardCarry(carried, skipped, TooLarge: false);
     }
 }

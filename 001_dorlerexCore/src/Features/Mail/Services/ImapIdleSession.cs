@@ -182,7 +182,7 @@ internal sealed class ImapIdleSession(
             m_client = await m_connections.ConnectImapAsync(m_account, stop);
 
             // A server without IDLE cannot be watched.
-            if (!m_client.Capabilities.Contains(ImapCapability.Idle))
+            if (!m_client.Capabilities.HasFlag(ImapCapabilities.Idle))
             {
                 failure = "Der Server bietet kein IMAP IDLE an";
                 // Returning inside try still runs the finally: there is no folder to unhook, a

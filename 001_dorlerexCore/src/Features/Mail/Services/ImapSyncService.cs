@@ -135,7 +135,7 @@ public sealed class ImapSyncService(
 
     /// <summary>
     /// Refresh the account's own copy of the folder with this role.
-    /// With <see cref="SyncSkipping.IfUnchanged"/>, a folder whose status
+    /// With <see cref="SyncSkipping.Allowed"/>, a folder whose status
     /// matches what is stored for it is not opened.
     ///
     /// Accounts that do not advertise the folder (Microsoft 365 with
@@ -444,7 +444,7 @@ public sealed class ImapSyncService(
 
     /// <summary>
     /// Refreshes a single folder chosen by `pick` from a fresh listing. `wanted` only labels the
-    /// log line. With `SyncSkipping.IfUnchanged` the same change rule as the account pass decides
+    /// log line. With `SyncSkipping.Allowed` the same change rule as the account pass decides
     /// whether the folder is opened; any other value always opens it.
     /// </summary>
     private async Task<NewMailSummary> SyncOneOnPoolAsync(int accountId, Func<IReadOnlyList<MailFolderRef>, MailFolderRef?> pick, string wanted, SyncSkipping skipping, CancellationToken cancellationToken)
@@ -475,7 +475,7 @@ public sealed class ImapSyncService(
 
         // A folder whose status matches what is stored is left closed
         // when the caller asked for that.
-        if (skipping == SyncSkipping.IfUnchanged)
+        if (skipping == SyncSkipping.Allowed)
         {
             // The mod-seq kind is judged over every listed folder, not just this one, so the
             // decision matches the one the account pass would make.
@@ -949,7 +949,7 @@ public sealed class ImapSyncService(
     /// message and thread ids on servers that advertise that extension.
     /// </summary>
     private static MessageSummaryItems ItemsFor(ImapClient client)
-        => client.Capabilities.Contains(ImapCapability.GMailExt1)
+        => client.Capabilities.HasFlag(ImapCapabilities.GMailExt1)
             ? SummaryItems | MessageSummaryItems.GMailMessageId | MessageSummaryItems.GMailThreadId
             : SummaryItems;
 

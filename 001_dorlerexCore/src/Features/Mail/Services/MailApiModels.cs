@@ -4,7 +4,6 @@
  */
 using System;
 using System.Collections.Generic;
-using dorlerex.Core.Models;
 
 namespace dorlerex.Core.Features.Mail.Services;
 

@@ -8,8 +8,6 @@
  * is expressed by a folder's ParentServerId equalling another folder's ServerId within the same
  * account.
  */
-using dorlerex.Core.Features.Mail.Repositories;
-using dorlerex.Shared.Features.Mail.Persistence;
 
 namespace dorlerex.Core.Features.Mail.Services;
 

@@ -7,7 +7,6 @@
  * duplicate rows into the moving folders and rewrites the stored paths inside one transaction.
  */
 using dorlerex.Core.Common.Mail;
-using dorlerex.Search;
 using dorlerex.Shared.Data;
 using dorlerex.Shared.Data.Entities;
 using Microsoft.EntityFrameworkCore;

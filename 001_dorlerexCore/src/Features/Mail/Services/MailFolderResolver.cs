@@ -34,7 +34,7 @@ public static class MailFolderResolver
     public static async Task<MailFolderSet> ResolveAsync(ImapClient client, CancellationToken cancellationToken = default)
     {
         // STATUS is only asked for where the server supports it.
-        var wanted = client.Capabilities.Contains(ImapCapability.Status) ? StatusWanted : StatusItems.None;
+        var wanted = client.Capabilities.HasFlag(ImapCapabilities.Status) ? StatusWanted : StatusItems.None;
 
         // The inbox is resolved before anything else, so it always heads the list and always holds
         // its role.
@@ -268,7 +268,7 @@ public static class MailFolderResolver
                 UidNext: uidNext.Id,
                 HighestModSeq: (long)folder.HighestModSeq,
                 Count: folder.Count,
-                UnreadCount: folder.Unread);
+                Unread: folder.Unread);
         }
 
         return null;

@@ -40,9 +40,9 @@ public static class MailGestureRule
         IReadOnlyList<(int PlacementId, int ThreadId)> members = MailSelectionPlacements.Of(rows, conversations);
         IReadOnlyList<int> shown = [.. members.Select(member => member.PlacementId)];
 
-        // viewFolderIds runs only in the widening branch, so ShownListOnly skips that lookup and
+        // viewFolderIds runs only in the widening branch, so ThisViewOnly skips that lookup and
         // returns the same list as both Written and Shown.
-        IReadOnlyList<int> written = reach is MailActionReach.ShownListOnly
+        IReadOnlyList<int> written = reach is MailActionReach.ThisViewOnly
             ? shown
             : ViewReachRule.Written(rows.Select(row => (row.PlacementId,
                 MailSelectionPlacements.Of([row], conversations))), await viewFolderIds());

@@ -10,7 +10,6 @@
 using dorlerex.Core.Common;
 using dorlerex.Core.Common.Async;
 using dorlerex.Core.Common.Mail;
-using dorlerex.Core.Features.Mail.Ports;
 
 using dorlerex.Shared.Data;
 using dorlerex.Shared.Data.Entities;
@@ -220,7 +219,7 @@ public sealed class MailMoveService
                     // The EXPUNGE removes exactly these messages by UID, not the whole folder.
                     await ImapExpunge.RemoveAsync(imapFolder, live, m_logger, token);
                     // Unread is counted from the cached flags before the placements are removed.
-                    int unreadRemoved = confirmed.Count(uid => !byUid[uid].Flags.HasFlag(MailMessageFlags.IsRead));
+                    int unreadRemoved = confirmed.Count(uid => !byUid[uid].Flags.HasFlag(MailMessageFlags.Seen));
                     // Mutate the entity tracked by this context so the count update is saved.
                     group.Key.ServerCount = Math.Max(0, group.Key.ServerCount - live.Count);
                     // Counts are clamped at zero. A stored ServerCount of 1 with 3 messages
@@ -394,7 +393,7 @@ public sealed class MailMoveService
         var outcome = MailTransfer.Ended(copies.Count, uploaded.Unconfirmed.Count, removed);
         // Keeps the first upload error so the caller can report why part of the transfer fell
         // short.
-        outcome.Failure = uploaded.FirstFailure;
+        outcome = outcome with { Failure = uploaded.FirstFailure };
         // Copies whose source was not removed leave the message in both places: take them back.
         var stranded = MailTransfer.Stranded(copies, removed);
         // For example, 5 copies confirmed but only 3 sources moved leaves 2 copies stranded, and
@@ -633,7 +632,7 @@ public sealed class MailMoveService
             var placement = byUid[uid];
             // The source is recorded before the placement is removed, for the caller's outcome.
             moved.Add(MovedFrom.Of(placement, folder));
-            if (!placement.Flags.HasFlag(MailMessageFlags.IsRead))
+            if (!placement.Flags.HasFlag(MailMessageFlags.Seen))
             {
                 ++unreadMoved;
             }
@@ -683,7 +682,7 @@ public sealed class MailMoveService
         // One RemoveRange per folder, with its counts adjusted.
         foreach (var group in elsewhere.GroupBy(p => p.Folder))
         {
-            int unread = group.Count(p => !p.Flags.HasFlag(MailMessageFlags.IsRead));
+            int unread = group.Count(p => !p.Flags.HasFlag(MailMessageFlags.Seen));
             // Clamped at zero, like the other count adjustments. Nothing is saved here; the caller
             // saves right after.
             group.Key.ServerCount = Math.Max(0, group.Key.ServerCount - group.Count());

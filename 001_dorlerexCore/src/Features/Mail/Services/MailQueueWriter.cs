@@ -141,10 +141,10 @@ public sealed class MailQueueWriter
         var placements = await AccountsOfAsync(placementIds, cancellationToken);
         var overlay = await m_overlay.ReadAsync(cancellationToken);
         // Only one side of the write carries the flag and the other is None. For example,
-        // set=false with the seen flag gives Add=None and Clear=seen.
+        // set=false with the seen flag gives Set=None and Cleared=seen.
         var write = set
-            ? new FlagWrite(Add: flag, Clear: MailMessageFlags.None)
-            : new FlagWrite(Add: MailMessageFlags.None, Clear: flag);
+            ? new FlagWrite(Set: flag, Cleared: MailMessageFlags.None)
+            : new FlagWrite(Set: MailMessageFlags.None, Cleared: flag);
 
         foreach (var (placementId, accountId, _) in placements)
         {
@@ -298,18 +298,18 @@ public sealed class MailQueueWriter
         var rows = await m_queue.SnapshotAsync(cancellationToken);
         // Holds every subject in the queue, whatever its state.
         var rowed = rows.Select(row => row.Subject).ToHashSet(StringComparer.Ordinal);
-        // The pattern binds tighter than ||, so a row qualifies if it is Pending or Failed, or if
+        // The pattern binds tighter than ||, so a row qualifies if it is Waiting or Held, or if
         // it carries a MoveUndoWrite in any state. The first row of each subject supplies the
         // account.
         var onItsWay = rows
-            .Where(row => row.State is PendingWriteState.Pending or PendingWriteState.Failed
+            .Where(row => row.State is PendingWriteState.Waiting or PendingWriteState.Held
                           || row.Payload is MoveUndoWrite)
             .GroupBy(row => row.Subject, StringComparer.Ordinal)
             .ToDictionary(group => group.Key, group => group.First().AccountId, StringComparer.Ordinal);
 
         // Moves still waiting to go out that cross into another account, by subject.
         var acrossOnItsWay = await AcrossAccountsAsync(
-            rows.Where(row => row.State is PendingWriteState.Pending or PendingWriteState.Failed), cancellationToken);
+            rows.Where(row => row.State is PendingWriteState.Waiting or PendingWriteState.Held), cancellationToken);
 
         var queued = new List<MovedFrom>();
         var alreadyBack = 0;
@@ -396,9 +396,9 @@ public sealed class MailQueueWriter
                 back = new MoveUndoWrite(source.MessageId, source.FromFolderId, across.DestinationFolderId);
             }
 
-            // onlyIfQueued asks the queue to add the write only under that condition. A MoveLanded
+            // takesBack asks the queue to add the write only while the move is still queued. A MoveLanded
             // result means the source is counted as landed; any other result is counted as queued.
-            if (await m_queue.EnqueueAsync(accountId, subject, back, onlyIfQueued: true, cancellationToken: cancellationToken)
+            if (await m_queue.EnqueueAsync(accountId, subject, back, takesBack: true, cancellationToken: cancellationToken)
                 is PendingWriteEnqueueOutcome.MoveLanded)
             {
                 landed.Add(source);

@@ -5,13 +5,6 @@
  */
 namespace dorlerex.Core.Features.Mail.Services;
 
-public enum MailRemovalSubject
-{
-    Message,
-    Conversation,
-    Several
-}
-
 public sealed record MailRemovalQuestion(
     string Title,
     string Message,

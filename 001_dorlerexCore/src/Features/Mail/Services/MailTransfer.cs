@@ -171,6 +171,13 @@ public static class MailTransfer
     }
 
     /// <summary>
+    /// The attempted placements whose upload was confirmed, in the order they were attempted:
+    /// only those may leave their source.
+    /// </summary>
+    public static IReadOnlyList<int> Removable(IReadOnlyList<int> attempted, IReadOnlyCollection<int> confirmed) =>
+        [.. attempted.Where(confirmed.Contains)];
+
+    /// <summary>
     /// Put where each removed message ended up on it. A removed message without a confirmed
     /// upload is an error, because there is no copy of that one.
     /// </summary>

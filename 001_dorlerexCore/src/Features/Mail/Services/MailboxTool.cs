@@ -2,7 +2,6 @@
  * Immutable records for a folder reference with its role and optional parent, and for
  * server-reported folder counters.
  */
-using dorlerex.Shared.Messaging;
 
 namespace dorlerex.Core.Features.Mail.Services;
 

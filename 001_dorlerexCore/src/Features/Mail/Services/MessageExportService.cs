@@ -9,6 +9,7 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.ExceptionServices;
 using dorlerex.Core.Common.Async;
+using dorlerex.Core.Features.Export.Services;
 using dorlerex.Shared.Data;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;

@@ -30,7 +30,7 @@ public static class MessagePreview
         // The FIRST plain part is preferred over an HTML alternative.
         TextPart? plain = BodyPart(message, TextFormat.Plain);
         (TextPart? part, TextPreviewer previewer, int octets) = plain is not null
-            ? (plain, new PlainTextPreviewer(), PlainOctets)
+            ? (plain, (TextPreviewer)new PlainTextPreviewer(), PlainOctets)
             : (BodyPart(message, TextFormat.Html), new HtmlTextPreviewer(), HtmlOctets);
         // Covers both a message with no usable body part and a part that has no content.
         if (part?.Content is null)

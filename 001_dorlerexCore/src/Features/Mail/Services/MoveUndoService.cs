@@ -3,8 +3,6 @@
  * sorts out those whose move has already landed locally. Those are then handed to the put-back
  * step. The counts from both routes are merged into one sentence of text for the user.
  */
-using dorlerex.Core.Features.Mail.Workers.Processors;
-
 namespace dorlerex.Core.Features.Mail.Services;
 
 /// <summary>
@@ -37,7 +35,7 @@ public sealed class MoveUndoService
 	/// how many did not and how many now sit in both accounts.
 	/// </summary>
 	public async Task<string> TakeBackAsync(
-		RecentMove move,
+		RecentMove? move,
 		CancellationToken cancellationToken = default)
 	{
 		if (move == null)

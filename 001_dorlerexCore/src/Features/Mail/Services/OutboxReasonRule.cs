@@ -15,14 +15,14 @@ public static class OutboxReasonRule
 	{
 		ArgumentNullException.ThrowIfNull(send, nameof(send));
 
-		// The first matching arm wins, so the order matters: a Pending send whose next attempt is
+		// The first matching arm wins, so the order matters: a waiting or held send whose next attempt is
 		// still ahead reads "Sendet in Kürze" even if it has failed before, and one with a past or
 		// missing next attempt and at least one attempt reads "Wartet auf Verbindung".
 		return send switch
 		{
-			{ State: PendingWriteState.InProgress } => "Wird gesendet",
-			{ State: PendingWriteState.WaitingForMapping } => "Wartet auf Anmeldung",
-			{ State: PendingWriteState.Pending, NextAttempt: { } next } when next > now => "Sendet in Kürze",
+			{ State: PendingWriteState.Sending } => "Wird gesendet",
+			{ State: PendingWriteState.AwaitingSignIn } => "Wartet auf Anmeldung",
+			{ State: PendingWriteState.Waiting or PendingWriteState.Held, NextAttempt: { } next } when next > now => "Sendet in Kürze",
 			{ Attempts: > 0 } => "Wartet auf Verbindung",
 			_ => "Wird gesendet"
 		};

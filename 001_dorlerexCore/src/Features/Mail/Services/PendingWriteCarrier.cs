@@ -23,7 +23,7 @@ public sealed class PendingWriteCarrier
     /// </summary>
     private static readonly MailMessageFlags[] WrittenFlags =
     [
-        MailMessageFlags.Read,
+        MailMessageFlags.Seen,
         MailMessageFlags.Flagged,
         MailMessageFlags.Important,
     ];
@@ -132,18 +132,18 @@ public sealed class PendingWriteCarrier
         // the clearing call last.
         foreach (MailMessageFlags flag in WrittenFlags.Where(flag => write.Set.HasFlag(flag)))
         {
-            await m_flags.SetAsync(new One<int>(placementId), flag, true, cancellationToken);
+            await m_flags.SetAsync([placementId], flag, true, cancellationToken);
         }
 
         foreach (MailMessageFlags flag in WrittenFlags.Where(flag => write.Cleared.HasFlag(flag)))
         {
-            await m_flags.SetAsync(new One<int>(placementId), flag, false, cancellationToken);
+            await m_flags.SetAsync([placementId], flag, false, cancellationToken);
         }
 
         // The row's own subject is returned unchanged, because a flag write leaves the placement
         // where it is.
         return new WriteOutcome.Landed(
-            new LandedSubject(row.AccountId, row.Subject), PutBack: 0);
+            new LandedSubject(row.AccountId, row.Subject), InBothAccounts: 0);
     }
 
     private async Task<WriteOutcome> MoveAsync(
@@ -162,7 +162,7 @@ public sealed class PendingWriteCarrier
         {
             // MailMessageMissingException is not a failure here: the move may already have
             // happened, so the catch asks the landed-move lookup instead.
-            outcome = await m_moves.MoveAsync(new One<int>(placementId), target, cancellationToken);
+            outcome = await m_moves.MoveAsync([placementId], target, cancellationToken);
         }
         catch (MailMessageMissingException)
         {
@@ -180,7 +180,7 @@ public sealed class PendingWriteCarrier
             }
 
             return new WriteOutcome.Landed(
-                await StandsAfterMoveAsync(outcome.Sources, write, cancellationToken), PutBack: 0);
+                await StandsAfterMoveAsync(outcome.Sources, write, cancellationToken), InBothAccounts: 0);
         }
 
         // Shortfalls are checked in this order: AlreadyThere lands with the row's subject, Gone is
@@ -188,7 +188,7 @@ public sealed class PendingWriteCarrier
         // and anything else is Passing.
         if (outcome.Shortfall.HasFlag(MailMoveShortfallFlags.AlreadyThere))
         {
-            return new WriteOutcome.Landed(new LandedSubject(row.AccountId, row.Subject), PutBack: 0);
+            return new WriteOutcome.Landed(new LandedSubject(row.AccountId, row.Subject), InBothAccounts: 0);
         }
 
         if (outcome.Shortfall.HasFlag(MailMoveShortfallFlags.Gone))
@@ -231,7 +231,7 @@ public sealed class PendingWriteCarrier
         CancellationToken cancellationToken)
     {
         LandedSubject? landed = await m_landedMoves.FindAsync(row.AccountId, write, cancellationToken);
-        return landed is null ? Gone(placementId) : new WriteOutcome.Landed(landed, PutBack: 0);
+        return landed is null ? Gone(placementId) : new WriteOutcome.Landed(landed, InBothAccounts: 0);
     }
 
     private async Task<WriteOutcome> UndoMoveAsync(
@@ -256,7 +256,7 @@ public sealed class PendingWriteCarrier
         copy ??= m_undoRecord.CopyOf(placementId);
 
         MovedFrom entry = new(write.MessageId, write.FromFolderId, row.AccountId, copy, placementId);
-        LandedPutBack back = await m_putBack.PutBackAsync(new One<MovedFrom>(entry), cancellationToken);
+        LandedPutBack back = await m_putBack.PutBackAsync([entry], cancellationToken);
 
         // If nothing was returned, a carried failure is rethrown; otherwise the undo is refused as
         // Lasting.
@@ -287,8 +287,8 @@ public sealed class PendingWriteCarrier
     {
         // Unlike FlagAsync, this does not first check that the placement exists, and it lands with
         // no subject.
-        await m_moves.DeleteForeverAsync(new One<int>(placementId), cancellationToken);
-        return new WriteOutcome.Landed(Subject: null, PutBack: 0);
+        await m_moves.DeleteForeverAsync([placementId], cancellationToken);
+        return new WriteOutcome.Landed(StandsAt: null, InBothAccounts: 0);
     }
 
     /// Where a moved message stands, from the first source of the movement.
@@ -318,7 +318,7 @@ public sealed class PendingWriteCarrier
         // queries.
         await using MailDbContext db = await m_dbFactory.CreateDbContextAsync(cancellationToken);
         List<int> placementIds = await UploadedCopies.PlacementsAsync(
-            db, new One<UploadedCopy>(copy), cancellationToken);
+            db, [copy], cancellationToken);
 
         return await StandingAsync(db, placementIds, cancellationToken);
     }

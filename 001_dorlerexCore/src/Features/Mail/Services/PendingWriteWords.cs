@@ -20,7 +20,7 @@ public static class PendingWriteWords
     /// </summary>
     private static readonly MailMessageFlags[] NamedFlags =
     [
-        MailMessageFlags.Read,
+        MailMessageFlags.Seen,
         MailMessageFlags.Flagged,
         MailMessageFlags.Important,
     ];

@@ -8,8 +8,8 @@
  */
 namespace dorlerex.Core.Features.Mail.Services;
 
-using mailAddress = dorlerex.Core.Common.Mail.MailAddress;
-using mailAddresses = dorlerex.Core.Common.Mail.MailAddresses;
+using mailAddress = dorlerex.Core.Features.Mail.Services.MailAddress;
+using mailAddresses = dorlerex.Core.Features.Mail.Services.MailAddresses;
 
 /// <summary>Derives a message's recipient rows from the stored list entry.</summary>
 public static class RecipientRowBuilder

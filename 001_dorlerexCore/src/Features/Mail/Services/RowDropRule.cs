@@ -20,7 +20,7 @@ public static class RowDropRule
         if (isChild)
             return false;
 
-        // The filter check is made with retention turned off.
-        return !MailFilterRule.Matches(filter, flags, hasAttachments, retention: false);
+        // The filter check is made with the held state turned off.
+        return !MailFilterRule.Matches(filter, flags, hasAttachments, isHeld: false);
     }
 }

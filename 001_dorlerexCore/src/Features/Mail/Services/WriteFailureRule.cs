@@ -1,7 +1,7 @@
 /*
  * Turns an exception met by a mail write into one of three kinds: SignIn, Lasting or Passing.
  * KindOf decides mostly by exception type, and hands IMAP and SMTP command refusals to two helpers
- * that decide by the server's error type or numeric status code. Any exception that no arm names
+ * that decide by the server's response or numeric status code. Any exception that no arm names
  * counts as Passing.
  */
 using MailKit;
@@ -44,9 +44,10 @@ public static class WriteFailureRule
             RecipientRefusedException => WriteFailureKind.Lasting,
             MailSendRefusedException => WriteFailureKind.Lasting,
             ParseException => WriteFailureKind.Lasting,
+            // What MailKit throws when an address needs SMTPUTF8 and the server does not speak it.
+            NotSupportedException => WriteFailureKind.Lasting,
 
             ImapCommandException refusal => OfImapRefusal(refusal),
-            SmtpUtf8AddressException => WriteFailureKind.Lasting,
             SmtpCommandException refusal => OfSmtpRefusal(refusal),
 
             System.IO.IOException or System.Net.Sockets.SocketException or TimeoutException =>
@@ -58,23 +59,12 @@ public static class WriteFailureRule
 
     private static WriteFailureKind OfImapRefusal(ImapCommandException refusal)
     {
-        // Decides by the refusal's CommandErrorType; an error type missing from both groups reads
+        // Decides by the server's response: BAD says the command or its arguments are not
+        // understood, which sending it again cannot mend; NO, a refusal of unknown cause, reads
         // as Passing through the discard.
-        return refusal.ErrorType switch
+        return refusal.Response switch
         {
-            CommandErrorType.ServerError => WriteFailureKind.Passing,
-            CommandErrorType.ParseError => WriteFailureKind.Passing,
-            CommandErrorType.TryAgain => WriteFailureKind.Passing,
-            CommandErrorType.Unknown => WriteFailureKind.Passing,
-            CommandErrorType.Alert => WriteFailureKind.Passing,
-
-            CommandErrorType.PermissionDenied => WriteFailureKind.Lasting,
-            CommandErrorType.ContentNotFound => WriteFailureKind.Lasting,
-            CommandErrorType.CommandNotSupported => WriteFailureKind.Lasting,
-            CommandErrorType.CommandArgumentNotSupported => WriteFailureKind.Lasting,
-            CommandErrorType.TemporaryServerProblem => WriteFailureKind.Lasting,
-            CommandErrorType.PermanentServerProblem => WriteFailureKind.Lasting,
-            CommandErrorType.ProtocolViolation => WriteFailureKind.Lasting,
+            ImapCommandResponse.Bad => WriteFailureKind.Lasting,
 
             _ => WriteFailureKind.Passing
         };

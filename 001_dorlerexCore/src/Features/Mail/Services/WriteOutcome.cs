@@ -17,7 +17,7 @@ public abstract record WriteOutcome
     /// <summary>A write that arrived, and where it stands.</summary>
     /// <param name="StandsAt">Where the write stands, as a store record.</param>
     /// <param name="InBothAccounts">How many accounts the written message is in, when it is a move.</param>
-    public sealed record Landed(LandedSubject StandsAt, int InBothAccounts = 0) : WriteOutcome;
+    public sealed record Landed(LandedSubject? StandsAt, int InBothAccounts = 0) : WriteOutcome;
 
     /// <summary>A write that did not arrive, and what means.</summary>
     /// <param name="Refusal">How the write ended.</param>

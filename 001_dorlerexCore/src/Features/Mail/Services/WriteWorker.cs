@@ -336,7 +336,7 @@ public sealed class WriteWorker : IAsyncDisposable {
         var heldNow = await m_queue.SnapshotAsync(CancellationToken.None);
         // The failed row is included whatever its state, and Distinct keeps it listed once if the
         // filter already caught it.
-        var rowIds = heldNow.Where(row => row.AccountId == taken.AccountId && (row.State is PendingWriteState.Pending or PendingWriteState.Waiting) && PendingWriteCarrier.Carries(row.Payload.Kind)).Select(row => row.Id).Append(taken.Id).Distinct().ToList();
+        var rowIds = heldNow.Where(row => row.AccountId == taken.AccountId && (row.State is PendingWriteState.Waiting or PendingWriteState.Held) && PendingWriteCarrier.Carries(row.Payload.Kind)).Select(row => row.Id).Append(taken.Id).Distinct().ToList();
         // Holding settles nothing; the rows stay queued.
         await CountedAsync(() => m_queue.HoldForSignInAsync(rowIds, CancellationToken.None), 0);
         m_logger.LogWarning("Account {AccountId}'s sign-in failed, {Count} row(s) wait for it: {Reason}", taken.AccountId, rowIds.Count, reason);
@@ -389,7 +389,7 @@ public sealed class WriteWorker : IAsyncDisposable {
         var rows = await m_queue.SnapshotAsync(stop);
         lock(m_signInSaid) {
             // Marked as already reported without raising WritesWaitForSignIn.
-            foreach(var account in rows.Where(row => row.State is PendingWriteState.SignInWait).Select(row => row.AccountId)) {
+            foreach(var account in rows.Where(row => row.State is PendingWriteState.AwaitingSignIn).Select(row => row.AccountId)) {
                 m_signInSaid.Add(account);
             }
         }

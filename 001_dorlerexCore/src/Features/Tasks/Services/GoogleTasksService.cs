@@ -19,6 +19,7 @@ using dorlerex.Shared.Data.Entities;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using TaskItem = Google.Apis.Tasks.v1.Data.Task;
+using Task = System.Threading.Tasks.Task;
 
 namespace dorlerex.Core.Features.Tasks.Services;
 
@@ -84,7 +85,7 @@ public sealed class GoogleTasksService
     {
         await using var db = await m_dbFactory.CreateDbContextAsync(cancellationToken);
         var accounts = await db.MailAccounts.AsNoTracking()
-            .Where(a => a.AuthType == AccountAuthType.OAuth)
+            .Where(a => a.AuthType == MailAuthType.Google)
             .ToListAsync(cancellationToken);
         m_logger.LogInformation("Syncing tasks for {AccountCount} Google account(s)", accounts.Count);
 
@@ -97,7 +98,7 @@ public sealed class GoogleTasksService
             try
             {
                 await SyncAccountAsync(account, cancellationToken);
-                results.Add(new AccountSyncResult(name, true));
+                results.Add(new AccountSyncResult(name, true, null));
             }
             catch (Exception ex)
             {

@@ -104,6 +104,7 @@ public static class Program
         EngineLifetime lifetime;
         JsonRpc rpc;
         List<IHostRelay> relays;
+        CalendarDayWatch dayWatch;
         try
         {
             lifetime = provider.GetRequiredService<EngineLifetime>();
@@ -121,7 +122,8 @@ public static class Program
 
             lifetime.Start();
             // Nothing in the engine starts the day watch; it lives as long as the application.
-            provider.GetRequiredService<CalendarDayWatch>().Start();
+            dayWatch = provider.GetRequiredService<CalendarDayWatch>();
+            dayWatch.Start();
         }
         catch (DatabaseMigrationFailedException exception)
         {
@@ -151,6 +153,9 @@ public static class Program
 
             foreach (IHostRelay relay in relays)
                 await relay.StopAsync();
+            // With nobody left to tell of a new day, the watch ends, so that the engine's
+            // background work, which holds its loop, can settle.
+            dayWatch.Dispose();
 
             using CancellationTokenSource limit = new(ShutdownLimit);
             await lifetime.QuiesceAsync(limit.Token);

@@ -24,7 +24,7 @@ public abstract record CalendarEventAnswer
         string                       CalendarName,
         IReadOnlyList<EventInvitee>  Invitees,
         IReadOnlyList<EventPlaceLine> Places,
-        string                       MeetingUrl,
+        string?                      MeetingUrl,
         bool                         HasNotes,
         EventMail?                   Mail) : CalendarEventAnswer;
 

@@ -3,4 +3,4 @@
  */
 namespace dorlerex.Host.Contract;
 
-public sealed record ClientFileAnswer(bool Usable, string Problem, string Project, string ClientId);
+public sealed record ClientFileAnswer(bool Usable, string? Problem, string? Project, string? ClientId);

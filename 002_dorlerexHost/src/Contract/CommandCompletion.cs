@@ -3,5 +3,5 @@
  */
 namespace dorlerex.Host.Contract;
 
-public sealed record CommandCompletion(string Word, string Display, string Title, string Group, string Icon,
-    string Hint, bool IsApplicable, string Reason, CompletionKind Kind, string CommandId);
+public sealed record CommandCompletion(string Word, string Display, string Title, string Group, string? Icon,
+    string? Hint, bool IsApplicable, string Reason, CompletionKind Kind, string? CommandId);

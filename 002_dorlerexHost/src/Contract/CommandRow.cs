@@ -6,4 +6,4 @@ namespace dorlerex.Host.Contract;
 /// title for anything else. Recording the choice is the command line's own business; the host never
 /// finds out a command got run this way, any more than it does when a key binding does it.
 /// </remarks>
-public sealed record CommandRow(string Id, string Title, string Group, string Phrase);
+public sealed record CommandRow(string Id, string Title, string Group, string? Phrase);

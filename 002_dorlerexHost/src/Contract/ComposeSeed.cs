@@ -31,13 +31,13 @@ public sealed record ComposeSeed
     string Text,
     IReadOnlyList<ComposeAttachment> Attachments,
 
-    string InReplyTo,
+    string? InReplyTo,
     IReadOnlyList<string> References,
     IReadOnlyList<string> ForwardedMessageIds,
     int? AnsweredPlacementId,
 
     string SignatureKind,
-    string Signature,
+    string? Signature,
     string Delimiter,
     string? Notice,
 

@@ -4,7 +4,7 @@ namespace dorlerex.Host.Contract;
 /// The text handed to the compose page when it opens.
 /// </summary>
 /// <param name="Text">The text to show.</param>
-public sealed record ComposeOpened(string Text);
+public sealed record ComposeOpened(string? Text);
 
 /// <summary>
 /// Where a compose view is placed.

@@ -13,7 +13,7 @@ namespace dorlerex.Host.Contract;
 public sealed record ConversationCard(
     int PlacementId,
     RecipientRow Sender,
-    String SenderWords,
+    String? SenderWords,
     String Initials,
     int Hue,
     String Time,
@@ -24,7 +24,7 @@ public sealed record ConversationCard(
     RemoteState? Remote,
     IReadOnlyList<CardAttachment> Attachments,
     InvitationLines? Invitation,
-    String Status,
+    String? Status,
     String ExportFileName,
     bool IsDraft,
     String? DraftId);

@@ -11,4 +11,4 @@ public sealed record DeleteQuestion(
     String Message,
     String ConfirmLabel,
     String CancelLabel,
-    String StopAskingLabel);
+    String? StopAskingLabel);

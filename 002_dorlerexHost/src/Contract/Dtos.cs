@@ -8,7 +8,7 @@ using System.Collections.Generic;
 namespace dorlerex.Host.Contract;
 
 public sealed record MailPageRequest(
-    int FolderId, string? Filter, bool Conversations, int Already, MailHeld Held);
+    int FolderId, string? Filter, bool Conversations, int Already, MailHeld? Held);
 
 /// <summary>
 /// Total is nullable, so an answer can carry rows without a count.

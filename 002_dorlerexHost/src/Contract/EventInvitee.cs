@@ -6,4 +6,4 @@ namespace dorlerex.Host.Contract;
 /// <param name="Answer">Attendance status.</param>
 /// <param name="Marks">Mark names.</param>
 /// <param name="Spoken">The row as one spoken string.</param>
-public sealed record EventInvitee(string Name, string Address, string Answer, string Marks, string Spoken);
+public sealed record EventInvitee(string Name, string? Address, string Answer, string? Marks, string Spoken);

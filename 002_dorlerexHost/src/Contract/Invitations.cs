@@ -14,8 +14,8 @@ public sealed record InvitationRowView(
     string Title,
     string When,
     DateOnly Date,
-    string Origin,
-    string Organiser,
+    string? Origin,
+    string? Organiser,
     string Colour,
     string Repetition);
 
@@ -26,14 +26,14 @@ public sealed record InvitationLines(
     string Heading,
     string Title,
     string When,
-    string Location,
-    string Organiser,
-    string People,
+    string? Location,
+    string? Organiser,
+    string? People,
     bool IsRecurring,
     bool IsCancelled,
     bool IsAnswerable,
     string Answer,
-    string AssumedAnswer);
+    string? AssumedAnswer);
 
 /// <summary>
 /// Where an Invitation's reply comes from. A polymorphic record, told apart by its <c>kind</c> name.

@@ -34,7 +34,7 @@ public abstract record ListRow
         int AccountId,
         int FolderId,
         string Identity,
-        string SenderHeaders,
+        string? SenderHeaders,
         string Initials,
         int Hue,
         string Subject,
@@ -60,7 +60,7 @@ public abstract record ListRow
         int AccountId,
         int FolderId,
         string Identity,
-        string SenderHeaders,
+        string? SenderHeaders,
         string Initials,
         int Hue,
         string Subject,
@@ -91,5 +91,5 @@ public abstract record ListRow
         string Preview,
         string Time,
         bool HasAttachments,
-        string Status) : ListRow;
+        string? Status) : ListRow;
 }

@@ -3,4 +3,4 @@
  */
 namespace dorlerex.Host.Contract;
 
-public sealed record MoveDestination(FolderTarget Target, string Label, string Detail);
+public sealed record MoveDestination(FolderTarget Target, string Label, string? Detail);

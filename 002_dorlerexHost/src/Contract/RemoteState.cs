@@ -6,6 +6,6 @@ namespace dorlerex.Host.Contract;
 /// </summary>
 public sealed record RemoteState(
     bool Allowed,
-    string BlockedText,
-    string BlockedTextShown,
+    string? BlockedText,
+    string? BlockedTextShown,
     bool CanRememberSender);

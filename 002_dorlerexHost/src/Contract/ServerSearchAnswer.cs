@@ -7,4 +7,4 @@ using System.Collections.Immutable;
 
 namespace dorlerex.Host.Contract;
 
-public sealed record ServerSearchAnswer (string State, int Found, string Text, string? Notice, ListState List);
+public sealed record ServerSearchAnswer (string State, int Found, string? Text, string? Notice, ListState List);

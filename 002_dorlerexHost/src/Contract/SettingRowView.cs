@@ -20,14 +20,14 @@ namespace dorlerex.Host.Contract;
 [JsonDerivedType(typeof(SettingRowView.Note), "note")]
 [JsonDerivedType(typeof(SettingRowView.Slot), "slot")]
 public abstract record SettingRowView {
-    public sealed record Toggle (string Key, string Label, string Hint) : SettingRowView;
+    public sealed record Toggle (string Key, string? Label, string? Hint) : SettingRowView;
 
-    public sealed record Choice (string Key, string Label, string Hint, SettingChoiceStyle Style, IReadOnlyList<SettingChoiceView> Choices) : SettingRowView;
+    public sealed record Choice (string Key, string? Label, string? Hint, SettingChoiceStyle Style, IReadOnlyList<SettingChoiceView> Choices) : SettingRowView;
 
     /// <summary>
     /// Min, Max and Step are passed through unchecked; nothing here orders or validates them.
     /// </summary>
-    public sealed record Range (string Key, string Label, string Hint, int Min, int Max, int Step) : SettingRowView;
+    public sealed record Range (string Key, string? Label, string? Hint, int Min, int Max, int Step) : SettingRowView;
 
     public sealed record Note (string Label, string Text) : SettingRowView;
 

@@ -14,7 +14,7 @@ public sealed record LocalDraftView(
     string Recipients,
     string Subject,
     string Text,
-    string Html,
+    string? Html,
     IReadOnlyList<LocalDraftAttachment> Files,
     string Time,
     string Status,

@@ -73,6 +73,8 @@ public sealed class HostProcess : IAsyncDisposable
             start.ArgumentList.Add(Path.GetFullPath(profilePath));
         }
         start.Environment["DORLEREX_DATA_DIR"] = dataDirectory;
+        // Its own temporary folder too, so one Host's start-up sweep of attachment copies never meets another's.
+        start.Environment["TMPDIR"] = Directory.CreateDirectory(Path.Combine(dataDirectory, "tmp")).FullName;
         return new HostProcess(Process.Start(start)!, dataDirectory);
     }
 

@@ -234,6 +234,7 @@ public static class SettingsCatalogue
     public static IReadOnlyList<SettingEntry> WrittenElsewhere { get; } =
     [
         Toggle("calendar.week.weekend", null, null, fallback: true),
+        Toggle(SettingsKeys.MailDarkRewrite, null, null, fallback: true),
         new SettingEntry(
             Key: "ui.settings.section",
             Label: null,

@@ -11,7 +11,7 @@ namespace dorlerex.Core.Features.Mail.Search;
 /// <summary>
 /// Renders a <see cref="MailSearchQuery"/> back into the text a user enters, for
 /// the place where a search is written - the inverse of
-/// <see cref="MailSearchLineParser"/>
+/// <see cref="MailSearchPlan"/>
 /// </summary>
 public static class MailSearchLineWriter
 {

@@ -35,6 +35,6 @@ public sealed record ComposeSeed(
     MailDraft Draft,
     IReadOnlyList<ComposeFile> Files,
     ComposeMode SignatureKind,
-    string Signature,
+    string? Signature,
     string? Notice
 );

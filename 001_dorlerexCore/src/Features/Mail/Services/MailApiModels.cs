@@ -27,7 +27,7 @@ public sealed record LocalDraftCard(
     string Recipients,
     string Subject,
     string Text,
-    string Html,
+    string? Html,
     IReadOnlyList<LocalDraftCardFile> Files,
     string Time,
     string Status);

@@ -329,11 +329,6 @@ public sealed class MailFolderActionService
         if (destination.AccountId != target.AccountId)
             return (null, "Ein Ordner lässt sich nur innerhalb seines Kontos verschieben.");
 
-        // A stored folder with the Folder role also means the top level, so the call recurses with
-        // a null target to reuse that rule.
-        if (destination.Role == MailFolderRole.Folder)
-            return DestinationOf(target, null, stored);
-
         if (destination.FolderId == target.FolderId)
             return (null, "Ein Ordner lässt sich nicht in sich selbst verschieben.");
 

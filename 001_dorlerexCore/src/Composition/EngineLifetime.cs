@@ -17,6 +17,7 @@ using dorlerex.Core.Common.Sync;
 
 using dorlerex.Core.Common.Calendar;
 
+using dorlerex.Core.Features.Mail.Rendering;
 using dorlerex.Core.Features.Mail.Search;
 using dorlerex.Core.Features.Mail.Services;
 
@@ -48,6 +49,7 @@ public sealed class EngineLifetime
 	private readonly ImapSessionProvider   m_sessions;
 	private readonly EngineSchedule        m_schedule;
 	private readonly InvitationAnswerFlow  m_answers;
+	private readonly RemoteContentPolicy   m_remoteContent;
 	private readonly ILogger<EngineLifetime> m_logger;
 
 	/// Takes the services the start and the stop drive, so the order of shutdown knows them by
@@ -66,6 +68,7 @@ public sealed class EngineLifetime
 		ImapSessionProvider                         sessions,
 		EngineSchedule                              schedule,
 		InvitationAnswerFlow                        answers,
+		RemoteContentPolicy                         remoteContent,
 		ILogger<EngineLifetime>                     logger)
 	{
 		m_migrator         = migrator;
@@ -81,6 +84,7 @@ public sealed class EngineLifetime
 		m_sessions         = sessions;
 		m_schedule         = schedule;
 		m_answers          = answers;
+		m_remoteContent    = remoteContent;
 		m_logger           = logger;
 	}
 
@@ -103,6 +107,8 @@ public sealed class EngineLifetime
 		m_background.Hold(Task.Run(m_openedAttachments.ClearLeftovers), "the attachments the last session opened");
 		// Draft folders left by the last session that no longer hold a message.
 		m_background.Hold(m_localDrafts.SweepAsync(), "the draft folders no message holds");
+		// The stored answers about remote content, per sender and per message.
+		m_background.Hold(m_remoteContent.LoadAsync(), "the remote content answers");
 		// The backfill first.
 		m_backfill.Start();
 		// Deferred operations waiting to be sent.

@@ -17,7 +17,7 @@ public abstract record CalendarEventAnswer
         string                       DayLabel,
         string                       TimeRange,
         string                       Answer,
-        string                       OwnAnswer,
+        string?                      OwnAnswer,
         bool                         Answerable,
         bool                         AwaitingAnswer,
         bool                         MayAnswer,

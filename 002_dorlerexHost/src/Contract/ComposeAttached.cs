@@ -7,4 +7,4 @@ namespace dorlerex.Host.Contract;
 /// <param name="Text">Message text.</param>
 public sealed record ComposeAttached(
     IReadOnlyList<ComposeAttachment> Added,
-    string Text);
+    string? Text);

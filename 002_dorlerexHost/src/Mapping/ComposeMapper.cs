@@ -44,7 +44,7 @@ public static class ComposeMapper
         IReadOnlyList<string>? forwarded = draft.ForwardedMessageIds;
         int? answered = draft.AnsweredMessageId;
         string signatureKind = WireNames.Of(seed.SignatureKind);
-        string signature = seed.Signature;
+        string? signature = seed.Signature;
         // The signature value is always the fixed "-- " separator text, whatever signature the
         // seed holds.
         string signatureValue = "-- ";

@@ -34,7 +34,9 @@ public sealed class ListJobTests
         Until(host, "sync/state", state => state.GetProperty("running").GetBoolean());
         Until(host, "sync/state", state => !state.GetProperty("running").GetBoolean()
             && state.GetProperty("lastOutcome").GetString() == "completed");
-        Until(host, "mail/arrived", arrived => arrived.ToString().Contains($"{tag} asked"));
+        // Mail others put in alice's inbox meanwhile is counted in with it ("2 neue Nachrichten").
+        Until(host, "mail/arrived", arrived => arrived.GetProperty("body").GetString() == $"{tag} asked"
+            || arrived.GetProperty("route").GetString() == "mail:new");
         int unread = Inbox(await host.CallAsync("folders/list", new { accountId = account })).GetProperty("unread").GetInt32();
         Until(host, "unread/changed", changed => changed.GetProperty("unread").GetInt32() == unread);
 
@@ -98,6 +100,12 @@ public sealed class ListJobTests
         Done(await host.CallAsync("folders/move", new { folder = Target(b), into = Target(p) }));
         await ServerUntilAsync(names => names.Contains($"{tag}-p/{tag}-b") && !names.Contains($"{tag}-b"));
 
+        JsonElement circle = await host.CallAsync("folders/move", new { folder = Target(p), into = Target(b) });
+        Assert.False(circle.GetProperty("done").GetBoolean());
+        Assert.Contains("Unterordner", circle.GetProperty("text").GetString());
+        JsonElement inbox = await host.CallAsync("folders/deleteQuestion", new { folder = new { kind = "role", role = "inbox" } });
+        Assert.NotNull(inbox.GetProperty("refusal").GetString());
+
         JsonElement question = await host.CallAsync("folders/deleteQuestion", new { folder = Target(p) });
         Assert.Contains($"{tag}-b", question.GetProperty("question").ToString());
         Done(await host.CallAsync("folders/delete", new { folder = Target(b) }));
@@ -107,7 +115,7 @@ public sealed class ListJobTests
     }
 
     [Fact]
-    public async Task Lists_OpenFilterHoldExpandAndFollowTheInbox()
+    public async Task Lists_OpenTheInboxNewestFirst_AndFilterHoldExpandAndFollowAFolder()
     {
         string tag = Tag();
         DateTimeOffset now = DateTimeOffset.Now;
@@ -115,76 +123,105 @@ public sealed class ListJobTests
         MimeMessage reply = Message($"Re: {tag} thread", now.AddMinutes(-40));
         reply.InReplyTo = original.MessageId;
         reply.References.Add(original.MessageId);
-        await AppendAsync("INBOX", original);
-        await AppendAsync("INBOX", reply);
-        await AppendAsync("INBOX", Message($"{tag} attached", now.AddMinutes(-30), attachment: true));
-        await AppendAsync("INBOX", Message($"{tag} flagged", now.AddMinutes(-20)), MessageFlags.Flagged);
-        await AppendAsync("INBOX", Message($"{tag} seen", now.AddMinutes(-10)), MessageFlags.Seen);
+        await CreateServerFolderAsync(tag);
+        await AppendAsync(tag, original);
+        await AppendAsync(tag, reply);
+        await AppendAsync(tag, Message($"{tag} attached", now.AddMinutes(-30), attachment: true));
+        await AppendAsync(tag, Message($"{tag} flagged", now.AddMinutes(-20)), MessageFlags.Flagged);
+        await AppendAsync(tag, Message($"{tag} seen", now.AddMinutes(-10)), MessageFlags.Seen);
+        try
+        {
+            await using var host = HostProcess.Start();
+            int account = await StartWithAliceAsync(host);
 
-        await using var host = HostProcess.Start();
-        int account = await StartWithAliceAsync(host);
-        JsonElement opened = await host.CallAsync("lists/open",
-            new { source = new { kind = "account", accountId = account, role = "inbox" }, filter = (string?)null, conversations = true });
-        int list = opened.GetProperty("state").GetProperty("listId").GetInt32();
-        var rows = new ListModel(host, list);
+            // The inbox's rows, as lists/open and mail/page give them: the same rows, newest first.
+            JsonElement inbox = await host.CallAsync("lists/open",
+                new { source = new { kind = "account", accountId = account, role = "inbox" }, filter = (string?)null, conversations = false });
+            int inboxList = inbox.GetProperty("state").GetProperty("listId").GetInt32();
+            var inboxRows = new ListModel(host, inboxList);
+            inboxRows.Until(() => inboxRows.Rows.Count > 0);
+            JsonElement page = await host.CallAsync("mail/page", new
+            {
+                folderId = Inbox(await host.CallAsync("folders/list", new { accountId = account })).GetProperty("folderId").GetInt32(),
+                filter = (string?)null, conversations = false, already = 0, held = (object?)null,
+            });
+            JsonElement[] paged = [.. page.GetProperty("rows").EnumerateArray()];
+            Assert.NotEmpty(paged);
+            Assert.Equal(paged.Select(row => row.GetProperty("date").GetDateTimeOffset()).OrderByDescending(date => date),
+                paged.Select(row => row.GetProperty("date").GetDateTimeOffset()));
+            int[] listed = [.. inboxRows.Rows.Where(row => row.GetProperty("kind").GetString() == "message")
+                .Select(row => row.GetProperty("placementId").GetInt32())];
+            int[] pagedIds = [.. paged.Select(row => row.GetProperty("placementId").GetInt32())];
+            Assert.Equal(pagedIds.Where(listed.Contains), listed.Where(pagedIds.Contains));
+            Assert.True((await host.CallAsync("lists/close", new { listId = inboxList })).GetBoolean());
+            await Assert.ThrowsAsync<RemoteInvocationException>(() => host.CallAsync("lists/more", new { listId = inboxList }));
 
-        rows.Until(() => Mine(rows, tag).Length == 4);
-        Assert.Equal(["seen", "flagged", "attached", "thread"], Mine(rows, tag).Select(row => row.Split(' ')[^1]));
+            int folder = await FolderIdAsync(host, tag);
+            JsonElement opened = await host.CallAsync("lists/open",
+                new { source = new { kind = "folder", folderId = folder }, filter = (string?)null, conversations = true });
+            int list = opened.GetProperty("state").GetProperty("listId").GetInt32();
+            var rows = new ListModel(host, list);
+            rows.Until(() => Mine(rows, tag).Length == 4);
+            Assert.Equal(["seen", "flagged", "attached", "thread"], Mine(rows, tag).Select(row => row.Split(' ')[^1]));
 
-        JsonElement thread = rows.Find($"{tag} thread");
-        Assert.Equal(2, thread.GetProperty("count").GetInt32());
-        await host.CallAsync("lists/expand", new { listId = list, threadId = thread.GetProperty("threadId").GetInt32(), open = true });
-        rows.Until(() => rows.Rows.Count(row => row.GetProperty("kind").GetString() == "message"
-            && row.GetProperty("child").GetBoolean() && row.GetProperty("subject").GetString()!.Contains($"{tag} thread")) == 2);
+            JsonElement thread = rows.Find($"{tag} thread");
+            Assert.Equal(2, thread.GetProperty("count").GetInt32());
+            await host.CallAsync("lists/expand", new { listId = list, threadId = thread.GetProperty("threadId").GetInt32(), open = true });
+            rows.Until(() => rows.Rows.Count(row => row.GetProperty("kind").GetString() == "message"
+                && row.GetProperty("child").GetBoolean() && row.GetProperty("subject").GetString()!.Contains($"{tag} thread")) == 2);
 
-        await Filter(host, list, "unread");
-        rows.Until(() => Mine(rows, tag).SequenceEqual([$"{tag} flagged", $"{tag} attached", $"Re: {tag} thread"]));
-        await Filter(host, list, "all");
-        rows.Until(() => Mine(rows, tag).Length == 4);
-        await host.CallAsync("lists/hold", new { listId = list, key = rows.Find($"{tag} seen").GetProperty("key").GetString() });
-        await Filter(host, list, "flagged");
-        rows.Until(() => Mine(rows, tag).SequenceEqual([$"{tag} seen", $"{tag} flagged"]));
-        await host.CallAsync("lists/hold", new { listId = list, key = "nothing" });
-        rows.Until(() => Mine(rows, tag).SequenceEqual([$"{tag} flagged"]));
-        await Filter(host, list, "attachment");
-        rows.Until(() => Mine(rows, tag).SequenceEqual([$"{tag} attached"]));
-        var unknown = await Assert.ThrowsAsync<RemoteInvocationException>(() => Filter(host, list, "starred"));
-        Assert.Contains("Unknown filter 'starred'", unknown.Message);
+            await Filter(host, list, "unread");
+            rows.Until(() => Mine(rows, tag).SequenceEqual([$"{tag} flagged", $"{tag} attached", $"Re: {tag} thread"]));
+            await Filter(host, list, "all");
+            rows.Until(() => Mine(rows, tag).Length == 4);
+            await host.CallAsync("lists/hold", new { listId = list, key = rows.Find($"{tag} seen").GetProperty("key").GetString() });
+            await Filter(host, list, "flagged");
+            rows.Until(() => Mine(rows, tag).SequenceEqual([$"{tag} seen", $"{tag} flagged"]));
+            await host.CallAsync("lists/hold", new { listId = list, key = "nothing" });
+            rows.Until(() => Mine(rows, tag).SequenceEqual([$"{tag} flagged"]));
+            await Filter(host, list, "attachment");
+            rows.Until(() => Mine(rows, tag).SequenceEqual([$"{tag} attached"]));
+            var unknown = await Assert.ThrowsAsync<RemoteInvocationException>(() => Filter(host, list, "starred"));
+            Assert.Contains("Unknown filter 'starred'", unknown.Message);
 
-        await Filter(host, list, "all");
-        await AppendAsync("INBOX", Message($"{tag} arrived"));
-        await host.CallAsync("mail/sync");
-        rows.Until(() => Mine(rows, tag).FirstOrDefault() == $"{tag} arrived");
-
-        Assert.True((await host.CallAsync("lists/close", new { listId = list })).GetBoolean());
-        await Assert.ThrowsAsync<RemoteInvocationException>(() => host.CallAsync("lists/more", new { listId = list }));
+            await Filter(host, list, "all");
+            await AppendAsync(tag, Message($"{tag} arrived"));
+            await host.CallAsync("mail/sync");
+            rows.Until(() => Mine(rows, tag).FirstOrDefault() == $"{tag} arrived");
+        }
+        finally
+        {
+            await DeleteServerFolderAsync(tag);
+        }
     }
 
     [Fact]
-    public async Task Lists_MoreFetchesOlderMailAndPagesWithoutASession()
+    public async Task Lists_MoreFetchesOlderMailFromTheServer()
     {
         string tag = Tag();
         await CreateServerFolderAsync(tag);
         await AppendAsync(tag, Message($"{tag} recent"));
         await AppendAsync(tag, Message($"{tag} old", DateTimeOffset.Now.AddYears(-2)));
 
-        await using var host = HostProcess.Start();
-        await StartWithAliceAsync(host);
-        int folder = await FolderIdAsync(host, tag);
-        JsonElement opened = await host.CallAsync("lists/open",
-            new { source = new { kind = "folder", folderId = folder }, filter = "all", conversations = false });
-        int list = opened.GetProperty("state").GetProperty("listId").GetInt32();
-        var rows = new ListModel(host, list);
-        rows.Until(() => Mine(rows, tag).SequenceEqual([$"{tag} recent"]));
-        Assert.True(opened.GetProperty("state").GetProperty("hasMore").GetBoolean());
+        try
+        {
+            await using var host = HostProcess.Start();
+            await StartWithAliceAsync(host);
+            int folder = await FolderIdAsync(host, tag);
+            JsonElement opened = await host.CallAsync("lists/open",
+                new { source = new { kind = "folder", folderId = folder }, filter = "all", conversations = false });
+            int list = opened.GetProperty("state").GetProperty("listId").GetInt32();
+            var rows = new ListModel(host, list);
+            rows.Until(() => Mine(rows, tag).SequenceEqual([$"{tag} recent"]));
+            Assert.True(opened.GetProperty("state").GetProperty("hasMore").GetBoolean());
 
-        await host.CallAsync("lists/more", new { listId = list });
-        rows.Until(() => Mine(rows, tag).SequenceEqual([$"{tag} recent", $"{tag} old"]));
-
-        JsonElement page = await host.CallAsync("mail/page",
-            new { folderId = folder, filter = "all", conversations = false, already = 0, held = (object?)null });
-        Assert.Equal([$"{tag} recent", $"{tag} old"],
-            page.GetProperty("rows").EnumerateArray().Select(row => row.GetProperty("subject").GetString()));
+            await host.CallAsync("lists/more", new { listId = list });
+            rows.Until(() => Mine(rows, tag).SequenceEqual([$"{tag} recent", $"{tag} old"]));
+        }
+        finally
+        {
+            await DeleteServerFolderAsync(tag);
+        }
     }
 
     [Fact]
@@ -220,16 +257,18 @@ public sealed class ListJobTests
 
     private static string Tag() => "lj" + Guid.NewGuid().ToString("N")[..10];
 
-    /// <summary>Adds alice's account and syncs until a sync the test asked for completed with it.</summary>
+    /// <summary>Adds alice's account and syncs until a sync the test asked for brought its mail.</summary>
     private static async Task<int> StartWithAliceAsync(HostProcess host)
     {
         int account = (await Accounts.AddAliceAsync(host)).GetProperty("id").GetInt32();
         for (int attempt = 0; attempt < 5; attempt++)
         {
-            if ((await host.CallAsync("mail/sync")).GetProperty("kind").GetString() == "completed")
+            JsonElement answer = await host.CallAsync("mail/sync");
+            if (answer.GetProperty("kind").GetString() == "completed"
+                && answer.GetProperty("accounts").EnumerateArray().All(summary => summary.GetProperty("success").GetBoolean()))
                 return account;
         }
-        throw new InvalidOperationException("Every sync was superseded:\n" + host.Errors);
+        throw new InvalidOperationException("No sync brought alice's mail:\n" + host.Errors);
     }
 
     private static JsonElement Inbox(IEnumerable<JsonElement> folders) =>
@@ -336,14 +375,26 @@ public sealed class ListJobTests
         await imap.DisconnectAsync(true);
     }
 
-    /// <summary>Waits until alice's folder names on the server (full names, '/' between levels) match.</summary>
+    private static async Task DeleteServerFolderAsync(string name)
+    {
+        using ImapClient imap = await ImapAsync();
+        IMailFolder folder = await imap.GetFolderAsync(name);
+        await folder.UnsubscribeAsync();
+        await folder.DeleteAsync();
+        await imap.DisconnectAsync(true);
+    }
+
+    /// <summary>
+    /// Waits until alice's folder names on the server, listed or subscribed (full names, '/' between levels), match.
+    /// </summary>
     private static async Task ServerUntilAsync(Func<IReadOnlyList<string>, bool> matches)
     {
         using ImapClient imap = await ImapAsync();
         for (var stop = DateTime.UtcNow + s_wait; ; await Task.Delay(250))
         {
-            var folders = await imap.GetFoldersAsync(imap.PersonalNamespaces[0]);
-            string[] names = [.. folders.Select(folder => folder.FullName.Replace(folder.DirectorySeparator, '/'))];
+            var folders = (await imap.GetFoldersAsync(imap.PersonalNamespaces[0]))
+                .Concat(await imap.GetFoldersAsync(imap.PersonalNamespaces[0], StatusItems.None, subscribedOnly: true));
+            string[] names = [.. folders.Select(folder => folder.FullName.Replace(folder.DirectorySeparator, '/')).Distinct()];
             if (matches(names))
                 break;
             if (DateTime.UtcNow > stop)

@@ -28,7 +28,10 @@ public sealed class MessageJobTests
         var reply = Message($"Re: Thread {tag}", new TextPart("plain") { Text = "Reply in thread" });
         reply.InReplyTo = first.MessageId;
         reply.References.Add(first.MessageId);
-        await Server.AppendAsync("INBOX", Plain($"Plain {tag}"), Html($"Html {tag}"), first, reply);
+        var fromStranger = Html($"Stranger {tag}");
+        fromStranger.From.Clear();
+        fromStranger.From.Add(new MailboxAddress("Stranger", $"{tag}@example.test"));
+        await Server.AppendAsync("INBOX", Plain($"Plain {tag}"), Plain($"Glance {tag}"), Html($"Html {tag}"), fromStranger, first, reply);
         await using var host = HostProcess.Start();
         var lists = new Lists(host);
         int listId = await OpenAsync(host, "inbox");
@@ -40,6 +43,10 @@ public sealed class MessageJobTests
         int threads = await OpenAsync(host, "inbox", conversations: true);
         var thread = await host.CallAsync("messages/conversation", new { listId = threads, key = Key(lists.Find(threads, $"Thread {tag}")) });
         Assert.Equal(2, thread.GetProperty("cards").GetArrayLength());
+        var card = (await host.CallAsync("messages/conversation", new { listId = threads, key = Key(lists.Find(threads, $"Stranger {tag}")) }))
+            .GetProperty("cards")[0];
+        Assert.False(card.GetProperty("remote").GetProperty("allowed").GetBoolean());
+        Assert.True(card.GetProperty("remote").GetProperty("canRememberSender").GetBoolean());
 
         int html = Placement(lists.Find(listId, $"Html {tag}"));
         var document = await host.CallAsync("messages/html", new { placementId = html });
@@ -54,13 +61,20 @@ public sealed class MessageJobTests
         while (host.Next("messages/changed", s_wait).GetProperty("placementId") is var changed
             && (changed.ValueKind == JsonValueKind.Null || changed.GetInt32() != html)) { }
         Assert.True((await host.CallAsync("messages/html", new { placementId = html })).GetProperty("remoteAllowed").GetBoolean());
+        int stranger = Placement(lists.Find(listId, $"Stranger {tag}"));
+        await host.CallAsync("messages/allowRemote", new { placementId = stranger, scope = "sender" });
+        Assert.True((await host.CallAsync("messages/html", new { placementId = stranger })).GetProperty("remoteAllowed").GetBoolean());
 
-        string key = Key(plain);
-        await host.CallAsync("reading/opened", new { listId, key });
-        Assert.True((await host.CallAsync("reading/shown", new { listId, key })).GetBoolean());
-        Assert.True((await host.CallAsync("reading/readable", new { listId, key })).GetBoolean());
+        // One message left at once stays unread; one read long enough is marked read on the server.
+        foreach (var key in new[] { Key(lists.Find(listId, $"Glance {tag}")), Key(plain) })
+        {
+            await host.CallAsync("reading/opened", new { listId, key });
+            Assert.True((await host.CallAsync("reading/shown", new { listId, key })).GetBoolean());
+            Assert.True((await host.CallAsync("reading/readable", new { listId, key })).GetBoolean());
+        }
         await Until(() => Server.FlagsAsync("INBOX", $"Plain {tag}"), flags => flags.HasFlag(MessageFlags.Seen));
         await host.CallAsync("reading/left");
+        Assert.False((await Server.FlagsAsync("INBOX", $"Glance {tag}")).HasFlag(MessageFlags.Seen));
 
         Assert.True((await host.CallAsync("reading/darkRewrite")).GetBoolean());
         await host.CallAsync("settings/set", new { key = "ui.mail.darkRewrite", value = new { kind = "toggle", on = false } });
@@ -83,11 +97,8 @@ public sealed class MessageJobTests
         await host.CallAsync("actions/flag", new { listId, keys = flagged, flagged = false });
         await Until(() => Server.FlagsAsync("INBOX", $"Flag {tag}"), flags => !flags.HasFlag(MessageFlags.Flagged));
 
-        string[] archive = [Key(lists.Find(listId, $"Archive {tag}"))];
-        Drain(host, "sync/state");
-        var archived = await host.CallAsync("actions/archive", new { listId, keys = archive });
+        var archived = await MoveAsync(host, "actions/archive", new { listId, keys = new[] { Key(lists.Find(listId, $"Archive {tag}")) } });
         Assert.NotEqual(JsonValueKind.Null, archived.GetProperty("undoId").ValueKind);
-        WritesSettled(host);
         Assert.Equal("Archive", await Server.FolderOfAsync($"Archive {tag}"));
         await host.CallAsync("actions/undo", new { undoId = (int?)null });
         await Until(() => Server.FolderOfAsync($"Archive {tag}"), folder => folder == "INBOX");
@@ -97,13 +108,16 @@ public sealed class MessageJobTests
         await host.CallAsync("actions/move", new { listId, keys = new[] { Key(lists.Find(listId, $"Move {tag}")) }, target = junk.GetProperty("target") });
         await Until(() => Server.FolderOfAsync($"Move {tag}"), folder => folder == "Junk");
 
-        await host.CallAsync("actions/trash", new { listId, keys = new[] { Key(lists.Find(listId, $"Trash {tag}")) } });
-        await Until(() => Server.FolderOfAsync($"Trash {tag}"), folder => folder == "Trash");
+        // Lists opened once the moves landed, as their rows are keyed by where the messages now lie.
+        await MoveAsync(host, "actions/trash", new { listId, keys = new[] { Key(lists.Find(listId, $"Trash {tag}")) } });
+        Assert.Equal("Trash", await Server.FolderOfAsync($"Trash {tag}"));
         int trashId = await OpenAsync(host, "trash");
-        await host.CallAsync("actions/restore", new { listId = trashId, keys = new[] { Key(lists.Find(trashId, $"Trash {tag}")) } });
-        await Until(() => Server.FolderOfAsync($"Trash {tag}"), folder => folder == "INBOX");
+        await MoveAsync(host, "actions/restore", new { listId = trashId, keys = new[] { Key(lists.Find(trashId, $"Trash {tag}")) } });
+        Assert.Equal("INBOX", await Server.FolderOfAsync($"Trash {tag}"));
 
-        await host.CallAsync("actions/trash", new { listId, keys = new[] { Key(lists.Find(listId, $"Trash {tag}")) } });
+        int inboxId = await OpenAsync(host, "inbox");
+        await MoveAsync(host, "actions/trash", new { listId = inboxId, keys = new[] { Key(lists.Find(inboxId, $"Trash {tag}")) } });
+        trashId = await OpenAsync(host, "trash");
         string[] trashed = [Key(lists.Find(trashId, $"Trash {tag}"))];
         Assert.True((await host.CallAsync("actions/deleteQuestion", new { listId = trashId, keys = trashed })).GetProperty("asked").GetBoolean());
         await host.CallAsync("actions/deleteForever", new { listId = trashId, keys = trashed });
@@ -186,19 +200,16 @@ public sealed class MessageJobTests
         return open.GetProperty("state").GetProperty("listId").GetInt32();
     }
 
-    private static void Drain(HostProcess host, string notification)
+    /// <summary>Calls a move and takes the sync/state pushes until the writes it began sending are all done.</summary>
+    private static async Task<JsonElement> MoveAsync(HostProcess host, string method, object parameters)
     {
-        try { while (true) host.Next(notification, TimeSpan.Zero); } catch (TimeoutException) { }
-    }
-
-    /// <summary>Takes the sync/state pushes until the writes the Host began sending are all done.</summary>
-    private static void WritesSettled(HostProcess host)
-    {
+        try { while (true) host.Next("sync/state", TimeSpan.Zero); } catch (TimeoutException) { }
+        var answer = await host.CallAsync(method, parameters);
         for (bool sending = false; ;)
         {
             int total = host.Next("sync/state", s_wait).GetProperty("writesTotal").GetInt32();
             if (total > 0) sending = true;
-            else if (sending) return;
+            else if (sending) return answer;
         }
     }
 

@@ -17,7 +17,7 @@ namespace dorlerex.Core.Features.Mail.Services;
 /// </summary>
 /// <param name="Added">The files this call let in.</param>
 /// <param name="Text">What happened — what went in, what would not.</param>
-public sealed record ComposeIntakeAnswer(IReadOnlyList<ComposeFile> Added, string Text);
+public sealed record ComposeIntakeAnswer(IReadOnlyList<ComposeFile> Added, string? Text);
 
 /// <summary>
 /// Turns paths chosen from a file dialog into compose windows' file lists.

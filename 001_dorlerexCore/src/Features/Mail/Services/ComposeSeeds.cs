@@ -312,7 +312,7 @@ public sealed class ComposeSeeds(AccountService accounts, AccountAddresses addre
     /// The rule receives the account's signature, the kind, the address hint (empty when missing),
     /// and the addresses parsed from To, Cc and Bcc together.
     /// </summary>
-    private static string SignatureOf(Shared.Data.Entities.MailAccountEntity account, ComposeMode kind, string to, string cc, string bcc) =>
+    private static string? SignatureOf(Shared.Data.Entities.MailAccountEntity account, ComposeMode kind, string to, string cc, string bcc) =>
         SignatureRule.For(AccountSignature.Of(account), kind, account.EmailHint ?? string.Empty,
             MailAddresses.ParseFields([to, cc, bcc]).Select(recipient => recipient.Address));
 

@@ -17,6 +17,8 @@ using dorlerex.Core.Common.Sync;
 
 using dorlerex.Core.Common.Calendar;
 
+using dorlerex.Core.Features.CommandLine.Registry;
+
 using dorlerex.Core.Features.Mail.Rendering;
 using dorlerex.Core.Features.Mail.Search;
 using dorlerex.Core.Features.Mail.Services;
@@ -50,6 +52,8 @@ public sealed class EngineLifetime
 	private readonly EngineSchedule        m_schedule;
 	private readonly InvitationAnswerFlow  m_answers;
 	private readonly RemoteContentPolicy   m_remoteContent;
+	private readonly AliasStore            m_aliases;
+	private readonly MacroStore            m_macros;
 	private readonly ILogger<EngineLifetime> m_logger;
 
 	/// Takes the services the start and the stop drive, so the order of shutdown knows them by
@@ -69,6 +73,8 @@ public sealed class EngineLifetime
 		EngineSchedule                              schedule,
 		InvitationAnswerFlow                        answers,
 		RemoteContentPolicy                         remoteContent,
+		AliasStore                                  aliases,
+		MacroStore                                  macros,
 		ILogger<EngineLifetime>                     logger)
 	{
 		m_migrator         = migrator;
@@ -85,6 +91,8 @@ public sealed class EngineLifetime
 		m_schedule         = schedule;
 		m_answers          = answers;
 		m_remoteContent    = remoteContent;
+		m_aliases          = aliases;
+		m_macros           = macros;
 		m_logger           = logger;
 	}
 
@@ -109,6 +117,9 @@ public sealed class EngineLifetime
 		m_background.Hold(m_localDrafts.SweepAsync(), "the draft folders no message holds");
 		// The stored answers about remote content, per sender and per message.
 		m_background.Hold(m_remoteContent.LoadAsync(), "the remote content answers");
+		// The stored aliases and macros of the command bar.
+		m_background.Hold(m_aliases.LoadAsync(), "the command aliases");
+		m_background.Hold(m_macros.LoadAsync(), "the command macros");
 		// The backfill first.
 		m_backfill.Start();
 		// Deferred operations waiting to be sent.

@@ -43,7 +43,7 @@ public sealed class EngineLifetime
 	private readonly WriteWorker           m_writes;
 	private readonly DraftServerCopyClock  m_draftCopies;
 	/// <summary>
-	/// Receives the two sweeps Start launches without awaiting, and the tasks the schedule's event
+	/// Receives the sweeps and loads Start launches without awaiting, and the tasks the schedule's event
 	/// handlers hand off; its SettleAsync is one of the QuiesceAsync steps.
 	/// </summary>
 	private readonly BackgroundWork        m_background;

@@ -10,15 +10,7 @@ public static class UndoWords
 {
     public static string For(int returned, int left, int inBothAccounts)
     {
-        List<string> said =
-        [
-            returned switch
-            {
-                <= 0 => "Nichts zurückgelegt.",
-                1 => "Nachricht zurückgelegt.",
-                _ => $"{returned} Nachrichten zurückgelegt.",
-            },
-        ];
+        List<string> said = [returned <= 0 ? "Nichts zurückgelegt." : MailMoveWords.Said(false, returned, "zurückgelegt")];
 
         if (left > 0)
         {

@@ -124,7 +124,7 @@ public sealed class WriteRelay : IHostRelay
         if (account is not null)
         {
             m_signIn.Post(new WritesWaitingForSignIn(
-                accountId, PendingWriteWords.WaitingForSignIn(account.EmailHint ?? account.DisplayName)));
+                accountId, PendingWriteWords.WaitingForSignIn(ComposeSender.AddressOf(account))));
         }
     }
 

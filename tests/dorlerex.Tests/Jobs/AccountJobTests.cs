@@ -207,10 +207,7 @@ public sealed class AccountJobTests
     /// <summary>Puts a message with that subject into alice's inbox by IMAP APPEND.</summary>
     private static async Task AppendToAliceAsync(string subject)
     {
-        // The local CA publishes no revocation list.
-        using var client = new ImapClient { CheckCertificateRevocation = false };
-        await client.ConnectAsync("localhost", 993, SecureSocketOptions.SslOnConnect);
-        await client.AuthenticateAsync("alice@example.test", "alice-pass");
+        using var client = await Accounts.ImapAsync();
         var message = new MimeMessage();
         message.From.Add(MailboxAddress.Parse("bob@example.test"));
         message.To.Add(MailboxAddress.Parse("alice@example.test"));

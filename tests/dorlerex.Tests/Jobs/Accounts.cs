@@ -12,6 +12,7 @@ using System.Net.Sockets;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using dorlerex.Tests.Host;
+using MailKit.Net.Imap;
 
 public static class Accounts
 {
@@ -27,6 +28,15 @@ public static class Accounts
         outgoingUseSsl = true,
         password = password ?? $"{user}-pass",
     };
+
+    /// <summary>A test's own IMAP client, signed in to one of the local mailboxes (the local CA publishes no revocation list).</summary>
+    public static async Task<ImapClient> ImapAsync(string user = "alice")
+    {
+        var imap = new ImapClient { CheckCertificateRevocation = false };
+        await imap.ConnectAsync("localhost", 993, true);
+        await imap.AuthenticateAsync($"{user}@example.test", $"{user}-pass");
+        return imap;
+    }
 
     /// <summary>Adds alice's account through accounts/addImap; the account's summary (its id under "id").</summary>
     public static Task<JsonElement> AddAliceAsync(HostProcess host) => AddAsync(host, "alice");

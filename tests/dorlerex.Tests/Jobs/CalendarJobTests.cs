@@ -311,7 +311,7 @@ public sealed class CalendarJobTests
 
     private static async Task AppendAsync(string user, MimeMessage message)
     {
-        using var imap = await ImapAsync(user);
+        using var imap = await Accounts.ImapAsync(user);
         await imap.Inbox.AppendAsync(message);
         await imap.DisconnectAsync(true);
     }
@@ -319,7 +319,7 @@ public sealed class CalendarJobTests
     /// <summary>The calendar part of the reply in bob's inbox to the invitation of that tag, or null while none is there.</summary>
     private static async Task<string?> ReplyToBobAsync(string tag)
     {
-        using var imap = await ImapAsync("bob");
+        using var imap = await Accounts.ImapAsync("bob");
         await imap.Inbox.OpenAsync(FolderAccess.ReadOnly);
         foreach (var uid in await imap.Inbox.SearchAsync(SearchQuery.SubjectContains(tag)))
         {
@@ -330,14 +330,6 @@ public sealed class CalendarJobTests
             }
         }
         return null;
-    }
-
-    private static async Task<ImapClient> ImapAsync(string user)
-    {
-        var imap = new ImapClient { CheckCertificateRevocation = false };
-        await imap.ConnectAsync("localhost", 993, true);
-        await imap.AuthenticateAsync($"{user}@example.test", $"{user}-pass");
-        return imap;
     }
 
     private static GoogleEndpoints Endpoints(GoogleStandIn google) => GoogleEndpoints.Under(Http(google).BaseAddress!);

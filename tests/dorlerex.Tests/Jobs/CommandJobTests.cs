@@ -279,23 +279,8 @@ public sealed class CommandJobTests(CommandJobTests.AliceHost alice) : IClassFix
         [scope], dorlerex.Host.Contract.ActionTargetKind.None, 0, dorlerex.Host.Contract.ComposeState.None, false, false,
         new dorlerex.Host.Contract.CommandListState(false, false, false, false, false), dorlerex.Host.Contract.ShellSurface.Mail, false, []);
 
-    private static async Task<int> AddImapAsync(HostProcess host, string user)
-    {
-        var account = await host.CallAsync("accounts/addImap", new
-        {
-            draft = new
-            {
-                displayName = user,
-                signature = new { text = "", onReply = false, onForward = false, externalOnly = false },
-                servers = new
-                {
-                    address = user + "@example.test", incomingHost = "localhost", incomingPort = 993, incomingUseSsl = true,
-                    outgoingHost = "localhost", outgoingPort = 465, outgoingUseSsl = true, password = user + "-pass",
-                },
-            },
-        });
-        return account.GetProperty("id").GetInt32();
-    }
+    private static async Task<int> AddImapAsync(HostProcess host, string user) =>
+        (await Accounts.AddAsync(host, user)).GetProperty("id").GetInt32();
 
     /// <summary>Asks for sync until a run completes rather than giving way to a later one.</summary>
     private static async Task SyncedAsync(HostProcess host)
@@ -315,9 +300,7 @@ public sealed class CommandJobTests(CommandJobTests.AliceHost alice) : IClassFix
         var message = new MimeMessage { Subject = subject, Body = new TextPart("plain") { Text = subject } };
         message.From.Add(MailboxAddress.Parse("carol@example.test"));
         message.To.Add(MailboxAddress.Parse(user + "@example.test"));
-        using var imap = new ImapClient { CheckCertificateRevocation = false };
-        await imap.ConnectAsync("localhost", 993, true);
-        await imap.AuthenticateAsync(user + "@example.test", user + "-pass");
+        using var imap = await Accounts.ImapAsync(user);
         await imap.Inbox.AppendAsync(new AppendRequest(message));
         await imap.DisconnectAsync(true);
         return subject;

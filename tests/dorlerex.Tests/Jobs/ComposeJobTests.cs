@@ -103,7 +103,7 @@ public sealed class ComposeJobTests
         var body = new BodyBuilder { TextBody = "Erste Zeile\nZweite Zeile" };
         body.Attachments.Add("notes.txt", Encoding.UTF8.GetBytes("Notizen"));
         original.Body = body.ToMessageBody();
-        using (var client = await ImapAsync("alice"))
+        using (var client = await Accounts.ImapAsync("alice"))
         {
             await client.Inbox.AppendAsync(new AppendRequest(original));
         }
@@ -225,7 +225,7 @@ public sealed class ComposeJobTests
         message.To.Add(MailboxAddress.Parse("carol@example.test"));
         message.Subject = subject;
         message.Body = new TextPart("plain") { Text = "Noch nicht fertig" };
-        using (var client = await ImapAsync("alice"))
+        using (var client = await Accounts.ImapAsync("alice"))
         {
             await (await client.GetFolderAsync("Drafts")).AppendAsync(new AppendRequest(message) { Flags = MessageFlags.Draft });
         }
@@ -430,19 +430,10 @@ public sealed class ComposeJobTests
         return MimeMessage.Load(decoded);
     }
 
-    /// <summary>Signs in to one of the local mailboxes on dovecot.</summary>
-    private static async Task<ImapClient> ImapAsync(string user)
-    {
-        var client = new ImapClient { CheckCertificateRevocation = false };
-        await client.ConnectAsync("localhost", 993, SecureSocketOptions.SslOnConnect);
-        await client.AuthenticateAsync($"{user}@example.test", $"{user}-pass");
-        return client;
-    }
-
     /// <summary>The message of that subject in the user's folder, waiting at most the given time for it; null if none came.</summary>
     private static async Task<MimeMessage?> FindAsync(string user, string folder, string subject, TimeSpan? wait = null)
     {
-        using var client = await ImapAsync(user);
+        using var client = await Accounts.ImapAsync(user);
         var mailbox = await client.GetFolderAsync(folder);
         var until = DateTime.UtcNow + (wait ?? s_wait);
         while (true)
@@ -465,7 +456,7 @@ public sealed class ComposeJobTests
     /// <summary>Whether the user's folder lets go of every message of that subject within the wait.</summary>
     private static async Task<bool> GoneAsync(string user, string folder, string subject)
     {
-        using var client = await ImapAsync(user);
+        using var client = await Accounts.ImapAsync(user);
         var mailbox = await client.GetFolderAsync(folder);
         var until = DateTime.UtcNow + s_wait;
         while (DateTime.UtcNow < until)

@@ -351,25 +351,17 @@ public sealed class ListJobTests
         return message;
     }
 
-    private static async Task<ImapClient> ImapAsync()
-    {
-        var imap = new ImapClient { CheckCertificateRevocation = false };
-        await imap.ConnectAsync("localhost", 993, true);
-        await imap.AuthenticateAsync("alice@example.test", "alice-pass");
-        return imap;
-    }
-
     /// <summary>Puts a message in one of alice's folders, received when it was dated.</summary>
     private static async Task AppendAsync(string folder, MimeMessage message, MessageFlags flags = MessageFlags.None)
     {
-        using ImapClient imap = await ImapAsync();
+        using ImapClient imap = await Accounts.ImapAsync();
         await imap.GetFolder(folder).AppendAsync(new AppendRequest(message, flags, message.Date));
         await imap.DisconnectAsync(true);
     }
 
     private static async Task CreateServerFolderAsync(string name)
     {
-        using ImapClient imap = await ImapAsync();
+        using ImapClient imap = await Accounts.ImapAsync();
         IMailFolder folder = await imap.GetFolder(imap.PersonalNamespaces[0]).CreateAsync(name, true);
         await folder.SubscribeAsync();
         await imap.DisconnectAsync(true);
@@ -377,7 +369,7 @@ public sealed class ListJobTests
 
     private static async Task DeleteServerFolderAsync(string name)
     {
-        using ImapClient imap = await ImapAsync();
+        using ImapClient imap = await Accounts.ImapAsync();
         IMailFolder folder = await imap.GetFolderAsync(name);
         await folder.UnsubscribeAsync();
         await folder.DeleteAsync();
@@ -389,7 +381,7 @@ public sealed class ListJobTests
     /// </summary>
     private static async Task ServerUntilAsync(Func<IReadOnlyList<string>, bool> matches)
     {
-        using ImapClient imap = await ImapAsync();
+        using ImapClient imap = await Accounts.ImapAsync();
         for (var stop = DateTime.UtcNow + s_wait; ; await Task.Delay(250))
         {
             var folders = (await imap.GetFoldersAsync(imap.PersonalNamespaces[0]))

@@ -337,9 +337,7 @@ public sealed class MessageJobTests
 
         private static async Task<T> UseAsync<T>(Func<ImapClient, Task<T>> use)
         {
-            using var imap = new ImapClient { CheckCertificateRevocation = false };
-            await imap.ConnectAsync("localhost", 993, true);
-            await imap.AuthenticateAsync("alice@example.test", "alice-pass");
+            using var imap = await Accounts.ImapAsync();
             var answer = await use(imap);
             await imap.DisconnectAsync(true);
             return answer;

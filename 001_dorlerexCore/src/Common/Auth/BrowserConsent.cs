@@ -254,7 +254,13 @@ public sealed class GoogleAuthService : IGoogleAuthService
             return cached;
         }
 
-        // Built against the real data store, so the token used is the one kept under this address.
+        // Built against the real data store, so the token used is the one kept under this address;
+        // an address with no kept token has to go through a sign-in instead
+        if (await m_dataStore.GetAsync<TokenResponse>(accountEmail) is null)
+        {
+            throw new InvalidOperationException($"für {accountEmail} ist keine Anmeldung gespeichert");
+        }
+
         AuthorizationCodeInstalledApp app = new(CreateFlow(await LoadClientSecretsAsync(), m_dataStore), m_consent.CodeReceiver);
         UserCredential credential = await app.AuthorizeAsync(accountEmail, cancellationToken);
 

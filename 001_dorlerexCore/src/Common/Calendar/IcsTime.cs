@@ -53,14 +53,15 @@ public static class IcsTime
 
       var text = value.Trim();
 
-      // The leading '+' is dropped only for the week test, so +P2W gives 14 days.
+      // The leading '+' or '-' is dropped only for the week test, so +P2W gives 14 days.
       // NumberStyles.None admits digits only, so P 2W falls through. A negative form such as -P1W
-      // fails the 'P' check and goes to XmlConvert as written.
-      var sign = text.TrimStart('+');
+      // gives the negated number of days.
+      var negative = text.StartsWith('-');
+      var sign = negative ? text[1..] : text.TrimStart('+');
       if (sign.Length > 2 && sign[0] == 'P' && sign[^1] == 'W'
          && int.TryParse(sign[1..^1], NumberStyles.None, CultureInfo.InvariantCulture, out var weeks))
       {
-         return TimeSpan.FromDays(7 * weeks);
+         return TimeSpan.FromDays(negative ? -7 * weeks : 7 * weeks);
       }
 
       try

@@ -214,8 +214,8 @@ public sealed class InvitationAnswerFlow
     /// </summary>
     private async Task<AnswerTarget?> TargetAsync(long number, AnswerRequest request)
     {
-        // Called with no token, so nothing here cancels the lookup; the delivery waits for it
-        // before its first stage.
+        // Called with no token, so nothing here cancels the lookup; the delivery waits for it,
+        // within its budget, before its first stage.
         var target = await m_route.FindAsync(request, default);
 
         using var state = m_state.EnterScope();
@@ -262,7 +262,8 @@ public sealed class InvitationAnswerFlow
         {
             // Always yields and resumes without the captured context; a fault from the lookup
             // lands in the general catch and rolls the answer back.
-            target = await targeted.ConfigureAwait(ConfigureAwaitOptions.ForceYielding);
+            target = await targeted.WaitAsync(budget.Token)
+                .ConfigureAwait(ConfigureAwaitOptions.ForceYielding);
 
             // WaitAsync makes the budget apply even if the route does not observe the token; with
             // no target there is nothing stored to read.

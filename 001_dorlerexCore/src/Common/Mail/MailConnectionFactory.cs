@@ -81,9 +81,12 @@ public sealed class MailConnectionFactory : IImapConnector
         client.ServerCertificateValidationCallback = AcceptCertificate;
         try
         {
-            // SMTP ignores login.UseSsl: Auto uses TLS from the start on port 465 and STARTTLS
-            // when the server offers it elsewhere.
-            await client.ConnectAsync(login.Host, login.Port, SecureSocketOptions.Auto, cancellationToken);
+            // SMTP ignores login.UseSsl, which a Google account keeps set for port 587: TLS starts
+            // at once on port 465, and elsewhere STARTTLS is required, so a server that does not
+            // offer it fails the connection.
+            await client.ConnectAsync(login.Host, login.Port,
+                login.Port == 465 ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.StartTls,
+                cancellationToken);
             await AuthenticateAsync(client, login, cancellationToken);
             return client;
         }

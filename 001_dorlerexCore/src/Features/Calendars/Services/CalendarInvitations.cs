@@ -100,7 +100,7 @@ public sealed class CalendarInvitations
         m_logger.LogDebug("Answering event {EventId} as {Answer} over {Shown} (pool thread {OnPool})",
             eventId, answer, shown, Thread.CurrentThread.IsThreadPoolThread);
 
-        m_flow.AnswerAsync(
+        await m_flow.AnswerAsync(
             RequestFor(
                 MeetingKey.Of(occurrence),
                 answer,

@@ -79,9 +79,10 @@ public sealed class CommandRegistry
         {
             // Fast path without the lock: a non-null value is always a finished vocabulary,
             // because it is assigned only after Build returns.
-            if (m_vocabulary is not null)
+            var current = m_vocabulary;
+            if (current is not null)
             {
-                return m_vocabulary;
+                return current;
             }
             lock (m_gate)
             {

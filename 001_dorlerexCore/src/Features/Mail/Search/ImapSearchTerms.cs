@@ -41,7 +41,7 @@ public static class ImapSearchTerms
       terms.Add(SearchQuery.DeliveredAfter(since.UtcDateTime.Date));
 
     if (query.Until is { } until)
-      terms.Add(SearchQuery.DeliveredBefore(until.UtcDateTime.Date));
+      terms.Add(SearchQuery.DeliveredBefore(until.Date));
 
     switch (query.Chip)
     {

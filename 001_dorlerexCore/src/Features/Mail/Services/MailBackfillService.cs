@@ -115,7 +115,19 @@ public sealed class MailBackfillService : IAsyncDisposable
             {
                 // A fresh query each round picks up newly arrived messages and changes to the
                 // cache depth.
-                var next = await NextAsync(cancellationToken);
+                int? next;
+                try
+                {
+                    next = await NextAsync(cancellationToken);
+                }
+                catch (Exception ex) when (ex is not OperationCanceledException)
+                {
+                    // A failed query is retried after the idle wait rather than ending the loop.
+                    m_logger.LogWarning(ex, "Backfill query failed");
+                    await Task.Delay(WhenIdle, m_clock, cancellationToken);
+                    continue;
+                }
+
                 if (next is null)
                 {
                     // Reports only when something was filled since the last idle pass. After 450

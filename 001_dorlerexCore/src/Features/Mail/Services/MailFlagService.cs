@@ -195,15 +195,14 @@ public sealed class MailFlagService
         }
         else if (folder.UidValidity != uidValidity)
         {
-            long stale = folder.UidValidity;
+            db.MailFolderMessages.RemoveRange(placements);
 
-            folder.UidValidity = uidValidity;
-
-            // Saved before throwing, so the next write compares against the new value instead of
-            // failing on the stale one again. The exception carries both numbers.
+            // Saved before throwing, so the dropped placements stay dropped. The recorded value
+            // stays, so the next sync finds the rebuild and reads the folder anew. The exception
+            // carries both numbers.
             await db.SaveChangesAsync(cancellationToken);
 
-            throw new MailUidValidityChangedException(folder.ServerId, stale, uidValidity);
+            throw new MailUidValidityChangedException(folder.ServerId, folder.UidValidity, uidValidity);
         }
 
         // Keyed by UID within this one folder; two placements with the same ImapUid would make

@@ -484,15 +484,24 @@ public sealed class MailMoveService
 
     /// <summary>
     /// Moves the transferred source placements to Trash and returns where they were moved from.
-    /// A failure is logged and counts as nothing removed.
+    /// A failure is logged, and only the sources whose placements have left the store count as
+    /// removed.
     /// </summary>
     private async Task<IReadOnlyList<MovedFrom>> RemovedAsync(
         IReadOnlyList<int> placementIds, CancellationToken cancellationToken)
     {
         // The nested move may throw from CarryOutAsync; that is caught here instead of ending the
         // transfer.
+        List<MailFolderMessageEntity> before = [];
         try
         {
+            await using (var readDb = await m_dbFactory.CreateDbContextAsync(cancellationToken))
+            {
+                before = await readDb.MailFolderMessages
+                    .Include(p => p.Folder)
+                    .Where(p => placementIds.Contains(p.Id))
+                    .ToListAsync(cancellationToken);
+            }
             var pass = await MoveOnPoolAsync(placementIds, new MailFolderTarget.Role(MailFolderRole.Trash), cancellationToken);
             // Only the sources that actually moved are returned, so a partial move still counts as
             // a partial removal.
@@ -501,9 +510,18 @@ public sealed class MailMoveService
         catch (Exception ex)
         {
             m_logger.LogWarning(ex, "Removing {Count} source copies failed", placementIds.Count);
-            // An empty result means nothing was removed, so every confirmed copy counts as
-            // stranded and the caller takes them all back.
-            return [];
+            // Sources whose placements already left the store count as removed; every other
+            // confirmed copy counts as stranded and the caller takes it back.
+            if (before.Count == 0)
+            {
+                return [];
+            }
+            await using var db = await m_dbFactory.CreateDbContextAsync(CancellationToken.None);
+            var left = await db.MailFolderMessages
+                .Where(p => placementIds.Contains(p.Id))
+                .Select(p => p.Id)
+                .ToListAsync(CancellationToken.None);
+            return [.. before.Where(p => !left.Contains(p.Id)).Select(p => MovedFrom.Of(p, p.Folder))];
         }
     }
 

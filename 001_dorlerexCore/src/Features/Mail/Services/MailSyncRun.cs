@@ -52,7 +52,7 @@ public sealed class MailSyncRun
                 // caller's token is cancelled, and then receives the same token.
                 using var stop = CancellationTokenSource.CreateLinkedTokenSource(token, cancellationToken);
                 results = await m_syncAll(stop.Token);
-                if (then != null)
+                if (then != null && !token.IsCancellationRequested)
                 {
                     await then(results, stop.Token);
                 }

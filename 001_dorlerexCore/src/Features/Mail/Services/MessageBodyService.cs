@@ -209,12 +209,14 @@ public sealed class MessageBodyService
             await remote.OpenAsync(FolderAccess.ReadOnly, token);
             long uidValidity = remote.UidValidity;
             // A stored UIDVALIDITY of 0 means none was recorded, so nothing is compared. A
-            // mismatch only logs a warning, and the fetch still uses the stored UID.
+            // mismatch logs a warning and refuses the fetch, since the stored UID may name
+            // another message.
             if (folder.UidValidity != 0 && folder.UidValidity != uidValidity)
             {
                 m_logger.LogWarning(
                     "Folder {Folder} changed UIDVALIDITY from {Expected} to {Actual}; uid {Uid} may be stale",
                     folder.ServerId, folder.UidValidity, uidValidity, placement.ImapUid);
+                throw new MailUidValidityChangedException(folder.ServerId, folder.UidValidity, uidValidity);
             }
 
             try

@@ -49,7 +49,7 @@ public sealed class ReceivedInvitations
         var scope = invitation.Meeting.NamesFollowing ? AnswerScope.Following : (AnswerScope?)null;
         // The meeting key and the message origin both use the entry's account, which ties the
         // answer to the account that received the invitation.
-        m_flow.AnswerAsync(new AnswerRequest(MeetingKey.Of(entry.AccountId, invitation.Meeting), answer, known,
+        await m_flow.AnswerAsync(new AnswerRequest(MeetingKey.Of(entry.AccountId, invitation.Meeting), answer, known,
             new AnswerOrigin.Message(entry.AccountId, invitation), scope));
     }
 }

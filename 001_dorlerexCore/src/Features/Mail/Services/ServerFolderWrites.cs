@@ -212,9 +212,23 @@ public sealed class ServerFolderWrites(ILogger<ServerFolderWrites> logger)
 		// name is read from folder.FullName once the rename is done.
 		var serverId = folder.FullName;
 
+		// Subfolders are renamed along with the folder, but their subscriptions keep the old names.
+		var nested = new List<(IMailFolder Folder, string FullName)>();
+		foreach (var ns in client.PersonalNamespaces)
+		{
+			var listed = await client.GetFoldersAsync(ns, true, cancellationToken);
+			nested.AddRange(listed
+				.Where(child => child.FullName.StartsWith(serverId + folder.DirectorySeparator, StringComparison.Ordinal))
+				.Select(child => (child, child.FullName)));
+		}
+
 		// The old name comes off the list first. A refusal is not an error here; whether the
 		// old name stays listed is checked afterwards.
 		var refused = !await TryUnsubscribeAsync(folder, cancellationToken);
+		foreach (var child in nested)
+		{
+			await TryUnsubscribeAsync(child.Folder, cancellationToken);
+		}
 
 		try
 		{
@@ -227,6 +241,10 @@ public sealed class ServerFolderWrites(ILogger<ServerFolderWrites> logger)
 			// The rename failed, so the folder goes back on the list, or it vanishes from
 			// the list until the next walk.
 			await SubscribeAsync(folder, notDone, cancellationToken);
+			foreach (var child in nested)
+			{
+				await SubscribeAsync(child.Folder, notDone, cancellationToken);
+			}
 			// The original server error is rethrown. If the subscribe in this catch fails too, its
 			// InvalidOperationException propagates in its place.
 			throw;
@@ -239,6 +257,11 @@ public sealed class ServerFolderWrites(ILogger<ServerFolderWrites> logger)
 		// If this subscribe is refused, the folder is already renamed, and the thrown message says
 		// so.
 		await SubscribeAsync(folder, said, cancellationToken);
+		foreach (var child in nested)
+		{
+			var moved = await client.GetFolderAsync(folder.FullName + child.FullName[serverId.Length..], cancellationToken);
+			await SubscribeAsync(moved, said, cancellationToken);
+		}
 
 		// Where unsubscribing was refused, the old name may still be on the list.
 		if (refused && await SubscribedAsync(client, serverId, cancellationToken) is not null)

@@ -1,7 +1,7 @@
 /*
  * Produces, as plain strings, every SQL statement the mail full-text index needs. These are a view
  * joining each message to its optional text row, an FTS5 table that reads that view as its
- * external content, and five triggers that copy writes on both tables into the index. Private
+ * external content, and six triggers that copy writes on both tables into the index. Private
  * helpers build every trigger body from one column-expression template, so the values removed
  * always match the values added. Creation runs in list order, and dropping works backwards with
  * the triggers first.
@@ -48,7 +48,8 @@ public static class MailSearchSchema
         "MailSearch_MessageUpdated",
         "MailSearch_MessageDeleting",
         "MailSearch_TextInserted",
-        "MailSearch_TextUpdated"
+        "MailSearch_TextUpdated",
+        "MailSearch_TextDeleted"
     ];
 
     public static IReadOnlyList<string> ObjectNames { get; } =
@@ -176,6 +177,13 @@ public static class MailSearchSchema
         CREATE TRIGGER MailSearch_TextUpdated AFTER UPDATE OF Text ON MailMessageTexts BEGIN
             {RemoveVia("old.MessageId", "old.Text")};
             {AddVia("new.MessageId", "new.Text")};
+        END
+        """,
+
+        $"""
+        CREATE TRIGGER MailSearch_TextDeleted AFTER DELETE ON MailMessageTexts BEGIN
+            {RemoveVia("old.MessageId", "old.Text")};
+            {AddVia("old.MessageId", "''")};
         END
         """
     ];

@@ -100,6 +100,12 @@ public sealed class ListJobTests
         Done(await host.CallAsync("folders/move", new { folder = Target(b), into = Target(p) }));
         await ServerUntilAsync(names => names.Contains($"{tag}-p/{tag}-b") && !names.Contains($"{tag}-b"));
 
+        // Renaming a folder keeps its subfolder subscribed, under the new name.
+        Done(await host.CallAsync("folders/rename", new { folder = Target(p), name = $"{tag}-q" }));
+        await ServerUntilAsync(names => names.Contains($"{tag}-q/{tag}-b") && !names.Contains($"{tag}-p/{tag}-b"), subscribedOnly: true);
+        Done(await host.CallAsync("folders/rename", new { folder = Target(p), name = $"{tag}-p" }));
+        await ServerUntilAsync(names => names.Contains($"{tag}-p/{tag}-b"), subscribedOnly: true);
+
         JsonElement circle = await host.CallAsync("folders/move", new { folder = Target(p), into = Target(b) });
         Assert.False(circle.GetProperty("done").GetBoolean());
         Assert.Contains("Unterordner", circle.GetProperty("text").GetString());
@@ -379,13 +385,13 @@ public sealed class ListJobTests
     /// <summary>
     /// Waits until alice's folder names on the server, listed or subscribed (full names, '/' between levels), match.
     /// </summary>
-    private static async Task ServerUntilAsync(Func<IReadOnlyList<string>, bool> matches)
+    private static async Task ServerUntilAsync(Func<IReadOnlyList<string>, bool> matches, bool subscribedOnly = false)
     {
         using ImapClient imap = await Accounts.ImapAsync();
         for (var stop = DateTime.UtcNow + s_wait; ; await Task.Delay(250))
         {
-            var folders = (await imap.GetFoldersAsync(imap.PersonalNamespaces[0]))
-                .Concat(await imap.GetFoldersAsync(imap.PersonalNamespaces[0], StatusItems.None, subscribedOnly: true));
+            var subscribed = await imap.GetFoldersAsync(imap.PersonalNamespaces[0], StatusItems.None, subscribedOnly: true);
+            var folders = subscribedOnly ? subscribed : (await imap.GetFoldersAsync(imap.PersonalNamespaces[0])).Concat(subscribed);
             string[] names = [.. folders.Select(folder => folder.FullName.Replace(folder.DirectorySeparator, '/')).Distinct()];
             if (matches(names))
                 break;

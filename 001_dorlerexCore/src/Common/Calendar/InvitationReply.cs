@@ -11,7 +11,7 @@ namespace dorlerex.Core.Common.Calendar;
 
 /// <summary>
 /// Builds the <c>text/calendar</c> an invitee sends back when they answer —
-/// the <c>METHOD:REPLY</c> of RFC 5546 §3.2.3 (DESIGN §7.2 "Reply integration"),
+/// the <c>METHOD:REPLY</c> of RFC 5546 §3.2.3,
 /// the only iMIP message k-mail will send.
 ///
 /// <para>

@@ -11,7 +11,7 @@ using MimeKit;
 namespace dorlerex.Core.Common.Calendar;
 
 /// <summary>
-/// Builds the reply <em>message</em> — the one iMIP obligation DESIGN §7.2 keeps:
+/// Builds the reply <em>message</em> — the one iMIP obligation kept:
 /// an attendee answers through the organiser's own calendar, not only through
 /// the attendance flags.
 ///

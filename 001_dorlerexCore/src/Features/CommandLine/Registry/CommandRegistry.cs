@@ -69,7 +69,7 @@ public sealed class CommandRegistry
     /// <summary>Every command the bar knows, with the words the user gave it.</summary>
     public IReadOnlyList<CommandEntry> All => Entries.Commands;
 
-    /// <summary>§10's recorded lines: each macro a command, keyed by the word the user mapped.</summary>
+    /// <summary>The recorded lines: each macro a command, keyed by the word the user mapped.</summary>
     public IReadOnlyList<MacroEntry> Macros => Entries.Macros;
 
     /// <summary>The current vocabulary, built on first use after it was forgotten.</summary>
@@ -365,7 +365,7 @@ public sealed class CommandRegistry
     }
 
     /// <summary>
-    /// §10's recorded lines: each macro is a word paired with the id of the command it plays.
+    /// The recorded lines: each macro is a word paired with the id of the command it plays.
     /// A line naming a command the bar does not have, or one claiming a word something else
     /// already has, is logged and dropped, as an alias is.
     /// </summary>

@@ -10,8 +10,8 @@ using dorlerex.Core.Common.Settings;
 namespace dorlerex.Core.Features.Mail.Services;
 
 /// <summary>
-/// Decides whether a deletion asks first, and what it asks, <b>before</b> anything is deleted (walking
-/// plan, Phase 2): the same lists <see cref="MailMessageDeletionService"/> acts on, read without
+/// Decides whether a deletion asks first, and what it asks, <b>before</b> anything is deleted: the
+/// same lists <see cref="MailMessageDeletionService"/> acts on, read without
 /// acting on them (see <see cref="DeleteQuestionSetting"/>).
 /// </summary>
 public sealed class MailDeleteQuestions
@@ -43,12 +43,12 @@ public sealed class MailDeleteQuestions
         return new MailDeleteQuestion(target.Written.Count > 0 && (inTrash || DeleteQuestionSetting.IsAsked(m_settings)), words);
     }
 
-    /// <summary>Whether this instance asks at all — what the Trash's explanation says (Phase 3).</summary>
+    /// <summary>Whether this instance asks at all — what the Trash's explanation says.</summary>
     public bool IsAsked() => DeleteQuestionSetting.IsAsked(m_settings);
 }
 
 /// <summary>
-/// A deletion's prompt, chosen in the one place the deletions are (walking plan, Phase 2, item 4f):
+/// A deletion's prompt, chosen in the one place the deletions are:
 /// what an asking surface shows, and what a pressed key answers with.
 /// </summary>
 public sealed record MailDeleteQuestion(bool Asked, MailRemovalQuestion Words);

@@ -9,7 +9,7 @@ namespace dorlerex.Core.Features.Mail.Services;
 
 /// <summary>
 /// What the UI says after filing: a report of what already happened, never an offer, never a plea
-/// to hurry (walking plan, Phase 5; Testbrief Nr. 7). The completion band — <c>aria-live</c> — keeps
+/// to hurry. The completion band — <c>aria-live</c> — keeps
 /// the last words until the next ones, so there is nothing to close.
 /// </summary>
 public static class MailFilingWords
@@ -19,8 +19,7 @@ public static class MailFilingWords
     /// verschoben" or "{n} Nachrichten wurden verschoben" when it moved at all. A split duplicates
     /// the other part to its Archive folder, and that is said in the same breath
     /// ("Die Konversation wurde verschoben. 1 weitere liegt in beiden Konten.") — otherwise the
-    /// next sync would bring it back and the message would read as undone (walking plan,
-    /// Phase 3 non-negotiable 5).
+    /// next sync would bring it back and the message would read as undone.
     /// </summary>
     public static string Moved(MailMoveOutcome outcome, bool oneConversation)
     {

@@ -100,8 +100,8 @@ public sealed class MailFlagService
 
         try
         {
-            // The one command pipe (walking plan, Phase 4): the write runs whenever the pipe
-            // grants a slot; foreground acts still preempt it (Phase 3, item 2c).
+            // The one command pipe: the write runs whenever the pipe grants a slot; foreground
+            // acts still preempt it.
             await m_queue.EnqueueAsync(() => WriteQueuedAsync(placementIds, serverFlag, localFlag, add, cancellationToken));
         }
         finally
@@ -136,7 +136,7 @@ public sealed class MailFlagService
         int written = 0;
 
         // One write failing on a folder that vanished is one write lost and the rest kept: a flag
-        // change reverses; the notification is the repair (walking plan, Phase 6, item 13). Rows
+        // change reverses; the notification is the repair. Rows
         // are reverified inside the loops — a sync mid-write must not be clobbered.
         var failures = new FolderWriteFailures();
 
@@ -209,7 +209,7 @@ public sealed class MailFlagService
         // ToDictionary throw.
         Dictionary<UniqueId, MailFolderMessageEntity> byUid = placements.ToDictionary(p => new UniqueId((uint)p.ImapUid));
 
-        // Reverify before writing — the surface rule of Phase 5: a message moved away mid-session is
+        // Reverify before writing: a message moved away mid-session is
         // dropped, not silently re-flagged. An empty fetch is how MailKit reports UIDs that no
         // longer exist, so FetchAsync doubles as the reverification.
         IList<IMessageSummary> live = await imapFolder.FetchAsync(byUid.Keys.ToList(), new FetchRequest(MessageSummaryItems.UniqueId), cancellationToken);
@@ -225,7 +225,7 @@ public sealed class MailFlagService
 
         // All of them missing: the snapshot was a page of messages, the other provider moved
         // them all, and StoreAsync threw on the empty list. Drop the whole snapshot, save, and
-        // speak (walking plan, Phase 3, item 2b).
+        // speak.
         if (liveUids.Count == 0)
         {
             // Used only to name one placement in the exception.

@@ -40,9 +40,9 @@ public static class MailFlagWords
     public const string FolderRebuilt = "Der Ordner wurde auf dem Server neu aufgebaut. Bitte aktualisieren (F5).";
 
     /// <summary>
-    /// What a failed flag change says — named to the flag, never hardcoded to read/unread
-    /// (walking plan, Phase 6, item 13). The two gone cases say what happened instead: the
-    /// message left the server, or the folder was rebuilt — both answered by reloading (P5 §10).
+    /// What a failed flag change says — named to the flag, never hardcoded to read/unread.
+    /// The two gone cases say what happened instead: the
+    /// message left the server, or the folder was rebuilt — both answered by reloading.
     /// </summary>
     public static string Failure(MailMessageFlags flag, Exception failure) => failure switch
     {

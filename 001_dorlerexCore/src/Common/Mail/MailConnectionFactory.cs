@@ -29,8 +29,7 @@ public sealed class MailConnectionFactory : IImapConnector
     private static bool ProtocolLogWanted {
         get {
             var setting = Environment.GetEnvironmentVariable("DORLEREX_IMAP_PROTOCOL_LOG");
-            var on = setting == "1" || setting == "true";
-            return on;
+            return setting == "1" || setting == "true";
         }
     }
 

@@ -383,7 +383,8 @@ public sealed class ListJobTests
     }
 
     /// <summary>
-    /// Waits until alice's folder names on the server, listed or subscribed (full names, '/' between levels), match.
+    /// Waits until alice's folder names on the server, listed or subscribed (only subscribed with
+    /// <paramref name="subscribedOnly"/>; full names, '/' between levels), match.
     /// </summary>
     private static async Task ServerUntilAsync(Func<IReadOnlyList<string>, bool> matches, bool subscribedOnly = false)
     {

@@ -92,9 +92,17 @@ public sealed class GoogleClientSecretStore
 		if (!check.Usable)
 			return check;
 
-		// The client id in force before the write, taken from the current file if there is one,
-		// for the comparison after writing.
-		string? previousId = Check().ClientId;
+		// The secret in force before the write, read from the current file if there is one, for
+		// the comparison after writing; one that cannot be read counts as none.
+		string? previous = null;
+		try
+		{
+			previous = Find() is { } current ? File.ReadAllText(current) : null;
+		}
+		catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+		{
+			m_logger.LogWarning(error, "Could not read the client secret in force in {Directory}", Directory);
+		}
 		string destination = Path.Combine(Directory, PreferredFileName);
 		try
 		{
@@ -106,9 +114,9 @@ public sealed class GoogleClientSecretStore
 			return GoogleClientSecretCheck.Bad($"Die Datei konnte nicht nach '{Directory}' geschrieben werden.");
 		}
 
-		// Generation moves only when the client id differs. Taking the same download twice leaves
-		// it unchanged, while taking a secret for another client bumps it.
-		if (!string.Equals(previousId, check.ClientId, StringComparison.Ordinal))
+		// Generation moves only when the secret differs. Taking the same download twice leaves it
+		// unchanged, while taking a rotated secret, or one for another client, bumps it.
+		if (!string.Equals(previous, text, StringComparison.Ordinal))
 			Interlocked.Increment(ref m_generation);
 
 		m_logger.LogInformation("Took a Google OAuth client secret into {Path}", destination);
@@ -121,6 +129,10 @@ public sealed class GoogleClientSecretStore
 	/// </summary>
 	public GoogleClientSecretCheck Remove()
 	{
+		// A directory not made yet holds nothing to remove.
+		if (!System.IO.Directory.Exists(Directory))
+			return Check();
+
 		// The fixed name does not match the download pattern, so Prepend adds it explicitly, and
 		// File.Exists drops it again when it is absent.
 		List<string> secrets = System.IO.Directory
@@ -163,6 +175,10 @@ public sealed class GoogleClientSecretStore
 		string preferred = Path.Combine(Directory, PreferredFileName);
 		if (File.Exists(preferred))
 			return preferred;
+
+		// A directory not made yet holds no download.
+		if (!System.IO.Directory.Exists(Directory))
+			return null;
 
 		// Sorted by full path, so that with several downloads present the same one is chosen on
 		// every call.

@@ -41,13 +41,12 @@ public static class FolderChangeRule
         if (numbers == FolderChange.NeverSynced)
             return numbers;
 
-        // With no mod-sequences, this returns before the number checks, so changed UID validity,
-        // next UID or count are reported as NoModSeq too.
-        if (modSeq == ModSeqKind.None)
-            return FolderChange.NoModSeq;
-
         if (numbers != FolderChange.Unchanged)
             return numbers;
+
+        // With no mod-sequences and the numbers unchanged, nothing tells whether flags changed.
+        if (modSeq == ModSeqKind.None)
+            return FolderChange.NoModSeq;
 
         if (modSeq == ModSeqKind.PerFolder)
         {

@@ -42,7 +42,8 @@ public sealed class ImapSessionProvider : IAsyncDisposable
     private readonly TimeProvider m_clock;
     private readonly ILogger<ImapSessionProvider> m_logger;
     /// <summary>
-    /// Pools are created on the first use of an account id and dropped all at once by CloseAsync.
+    /// Pools are created on the first use of an account id and kept, so CloseAsync reaches every
+    /// connection their leases open again.
     /// </summary>
     private readonly ConcurrentDictionary<int, Pool> m_pools = new();
 
@@ -150,11 +151,21 @@ public sealed class ImapSessionProvider : IAsyncDisposable
         {
             // Waiting for every slot holds new work back while the connections close,
             // and lets the work running now finish first
-            for (var i = 0; i < WorkingConnections; i++)
+            var taken = 0;
+            try
             {
-                // Two waits per pool take every slot; each wait returns only when running work
-                // hands its slot back.
-                await pool.Slots.WaitAsync(ct);
+                for (; taken < WorkingConnections; taken++)
+                {
+                    // Two waits per pool take every slot; each wait returns only when running work
+                    // hands its slot back.
+                    await pool.Slots.WaitAsync(ct);
+                }
+            }
+            catch (OperationCanceledException) when (taken > 0)
+            {
+                // A close cancelled halfway gives back the slots it already took.
+                pool.Slots.Release(taken);
+                throw;
             }
 
             try
@@ -192,9 +203,6 @@ public sealed class ImapSessionProvider : IAsyncDisposable
                 pool.Slots.Release(WorkingConnections);
             }
         }
-
-        // Later uses build fresh pools with empty leases.
-        m_pools.Clear();
     }
 
     /// <summary>Closes every connection, as <see cref="CloseAsync"/> does.</summary>

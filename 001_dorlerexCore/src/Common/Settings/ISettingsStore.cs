@@ -20,7 +20,7 @@ public interface ISettingsStore
 	void SetInt(string key, int value);
 	void Remove(string key);
 
-	/// <summary>Returns all entries whose key starts with <paramref name="prefix"/>, with the prefix removed.</summary>
+	/// <summary>Returns all entries whose key starts with <paramref name="prefix"/>, under their whole keys.</summary>
 	IReadOnlyDictionary<string, string> ReadPrefix(string prefix);
 	/// <summary>
 	/// The only asynchronous member: removing every key under a prefix.

@@ -37,10 +37,8 @@ public static class FolderChangeRule
 
         FolderChange numbers = CompareNumbers(status.UidValidity, status.UidNext, status.Count, stored);
 
-        // NeverSynced takes precedence even when the server offers no mod-sequences at all.
-        if (numbers == FolderChange.NeverSynced)
-            return numbers;
-
+        // A folder never synced, or changed numbers, take precedence whatever mod-sequences the
+        // server offers.
         if (numbers != FolderChange.Unchanged)
             return numbers;
 
